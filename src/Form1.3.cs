@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using LibUsbDotNet;
-using LibUsbDotNet.Info;
-using LibUsbDotNet.Main;
 using LibUsbDotNet.DeviceNotify;
 using System.Drawing;
 using System.Windows.Forms;

@@ -138,6 +138,7 @@ namespace PC_Scope
             public bool BlockReceive;
 
             public byte connection;
+            public byte connection_ongoing;
 
             public bool SendCommandFlag; // for 'clk' between microcontroller and pc            
 

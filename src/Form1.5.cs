@@ -12,15 +12,6 @@ namespace PC_Scope
     /// </summary>
     public partial class Form1 : Form
     {
-        #region Constructors
-
-        public Form1()
-        { 
-            InitializeComponent(); CreatePcAutoModeControls();
-        }
-
-        #endregion
-
         public UsbHidDevice Device;
         String ayirac;
 
@@ -29,11 +20,6 @@ namespace PC_Scope
         private Button buttonPcAutoRestart;
         private bool pcAutoRefreshingUi;
         private CtAutoSettings pcAutoLastSettings;
-
-        private readonly CtAutoMode pcAutoMode = new CtAutoMode();
-        private readonly CtAutoCommandQueue pcAutoQueue = new CtAutoCommandQueue();
-        private DateTime pcAutoLastFrameAt = DateTime.MinValue;
-        private String pcAutoStoppedReason = "Off";
 
         private void CreatePcAutoModeControls()
         {
@@ -81,189 +67,27 @@ namespace PC_Scope
             RefreshPcAutoModeState();
         }
 
-        private bool PcAutoConnected()
+        private bool ProgressAutoQueue(CtAutoSettings current)
         {
-            // Auto mode supports only product ids 220 and 221, matching the models named on the
-            // label.
-            return Device != null && Device.IsDeviceConnected && (Osc_Vars.product_id == 220 || Osc_Vars.product_id == 221);
-        }
-
-        private String PcAutoUnavailableReason()
-        {
-            // Checks run in a fixed order, so the label always shows the first blocking condition.
-            // Database and connection checks come before the live-data and probe checks.
-            if (checkBoxAT.Checked) return "Database Auto Test is on";
-            if (checkBoxDB.Checked) return "Database Mode is on";
-            if (!PcAutoConnected()) return "Connect CT220S / CT221L";
-            if (Osc_Vars.OV_sense != 0) return "High voltage detected";
-            // A frame older than 3 seconds counts as no live data; ProcessPcAutoFrame refreshes
-            // the timestamp only for frames that are not Dual_Channel.
-            if ((DateTime.UtcNow - pcAutoLastFrameAt).TotalSeconds > 3) return "Waiting for live data";
-            if (Osc_Vars.Scan != 0 || Osc_Vars.ScanF != 0 || checkBoxScan.Checked || cbScanF.Checked) return "Turn Scan off";
-            if (Osc_Vars.Dual_Mode != 0 || Osc_Vars.Dual_Mode2 != 0 || !rb_single.Checked) return "Select Single probe";
-            // Auto mode analyses only complete curves; a packet count other than 32 means the
-            // frame buffer is not yet full.
-            if (Osc_Vars.packet != 32) return "Waiting for a full curve";
-            return null;
-        }
-
-        private void checkBoxPcAuto_CheckedChanged(object sender, EventArgs e)
-        {
-            // UpdatePcAutoModeControls sets Checked itself while this flag is raised. Without this
-            // guard, that assignment would re-enter Start or Stop and loop.
-            if (pcAutoRefreshingUi) return;
-            if (checkBoxPcAuto.Checked) StartPcAutoMode();
-            else StopPcAutoMode("Off");
-        }
-
-        private void StartPcAutoMode()
-        {
-            String reason = PcAutoUnavailableReason();
-            if (reason != null)
+            // While commands are pending, frames are used only to confirm and advance the
+            // queue. Measuring during a range change or settling would evaluate a curve taken
+            // at the wrong settings.
+            if (!pcAutoQueue.Busy) return false;
+            CtAutoCommand command = pcAutoQueue.Next(current, MeasurementNow);
+            // Failed is checked before the returned command is used, so nothing is sent
+            // after the queue has given up.
+            if (pcAutoQueue.Failed) { StopPcAutoMode("No range confirmation"); return true; }
+            if (command != null)
             {
-                StopPcAutoMode(reason);
-                return;
+                // ComTimeout is set before each send.
+                Osc_Vars.ComTimeout = 1;
+                if (!SendDeviceCommand(new CommandMessage(command.Code, new byte[] { command.Value })))
+                { StopPcAutoMode("USB command failed"); return true; }
             }
-            // The mode is started before the queue is seeded. The queue's first command is then
-            // sent on the next live frame, not here.
-            pcAutoMode.Start();
-            pcAutoQueue.Begin(CtAutoSettings.StartRange);
-            // Clearing the last settings stops the first idle frame from seeing a range change and
-            // calling ResetSearch.
-            pcAutoLastSettings = null;
-            pcAutoStoppedReason = "Off";
-            UpdatePcAutoModeControls("Setting start range");
-        }
-
-        private void StopPcAutoMode(String reason)
-        {
-            // The queue is cancelled along with the mode, so no pending range command is sent
-            // after stopping.
-            pcAutoMode.Stop();
-            pcAutoQueue.Cancel();
-            pcAutoLastSettings = null;
-            pcAutoStoppedReason = reason;
-            UpdatePcAutoModeControls(reason);
-        }
-
-        private void UpdatePcAutoModeControls(String status)
-        {
-            // This can run before CreatePcAutoModeControls has built the controls; without the
-            // check, field access would throw.
-            if (checkBoxPcAuto == null) return;
-            bool enabled = pcAutoMode.Enabled;
-            // The status strip is updated only in single-probe mode, so text about another probe
-            // mode is never overwritten.
-            if (Osc_Vars.Dual_Mode == 0 && Osc_Vars.Dual_Mode2 == 0)
-                toolStripStatusLabel_DM.Text = enabled ? "Single Mode - Auto" : "Single Mode";
-            // The previous value is saved and restored instead of being cleared, so a nested call
-            // cannot drop the guard early. The finally block restores it even if a handler throws.
-            bool wasRefreshing = pcAutoRefreshingUi;
-            pcAutoRefreshingUi = true;
-            try
-            {
-                checkBoxPcAuto.Checked = enabled;
-                // While running, the box stays enabled so the user can turn auto mode off. While
-                // stopped, it is enabled only when every start condition is met.
-                checkBoxPcAuto.Enabled = enabled || PcAutoUnavailableReason() == null;
-            }
-            finally
-            {
-                pcAutoRefreshingUi = wasRefreshing;
-            }
-            labelPcAuto.Text = status;
-            // Green means locked with no commands pending, blue means running but still searching
-            // or waiting, and the default colour means stopped.
-            labelPcAuto.ForeColor = enabled && pcAutoMode.Locked && !pcAutoQueue.Busy
-                ? System.Drawing.Color.DarkGreen : (enabled ? System.Drawing.Color.DarkBlue : System.Drawing.SystemColors.ControlText);
-            buttonPcAutoRestart.Enabled = enabled;
-            // The manual voltage, frequency and resistor groups are disabled while auto mode
-            // drives the device, so user clicks cannot race the command queue.
-            groupBox1.Enabled = !enabled;
-            groupBox4.Enabled = !enabled;
-            groupBox5.Enabled = !enabled;
-            // groupBox3 also stays disabled while Database Mode is checked, whatever the auto
-            // state.
-            groupBox3.Enabled = !enabled && !checkBoxDB.Checked;
-            checkBoxDB.Enabled = true;
-        }
-
-        private void RefreshPcAutoModeState()
-        {
-            if (checkBoxPcAuto == null) return;
-            String reason = PcAutoUnavailableReason();
-            // An unmet condition takes priority over a queue timeout when choosing the stop reason
-            // shown to the user.
-            if (pcAutoMode.Enabled && reason != null)
-                StopPcAutoMode(reason);
-            else if (pcAutoMode.Enabled && pcAutoQueue.TimedOut(DateTime.UtcNow))
-                StopPcAutoMode("No range confirmation");
-            else UpdatePcAutoModeControls(!pcAutoMode.Enabled ? (reason ?? pcAutoStoppedReason) :
-                (pcAutoQueue.Busy ? "Waiting for range / settling" : pcAutoMode.Status));
-        }
-
-        private void ProcessPcAutoFrame()
-        {
-            // Dual-channel frames do not count as live data for auto mode. The timestamp is left
-            // unchanged, so after 3 seconds of such frames auto mode stops with "Waiting for live
-            // data".
-            if (Osc_Vars.Dual_Channel != 0) { RefreshPcAutoModeState(); return; }
-            pcAutoLastFrameAt = DateTime.UtcNow;
-            RefreshPcAutoModeState();
-            if (!pcAutoMode.Enabled) return;
-            // A null result means the device is at a voltage, time base or resistor setting
-            // outside the auto mode's table, so the search cannot continue from there.
-            CtAutoSettings current = CtAutoSettings.FromDevice(Osc_Vars.CH1VoltDiv, Osc_Vars.TimeDiv, Osc_Vars.SelRes);
-            if (current == null) { StopPcAutoMode("Unsupported range"); return; }
-            try
-            {
-                // While commands are pending, frames are used only to confirm and advance the
-                // queue. Measuring during a range change or settling would evaluate a curve taken
-                // at the wrong settings.
-                if (pcAutoQueue.Busy)
-                {
-                    CtAutoCommand command = pcAutoQueue.Next(current, DateTime.UtcNow);
-                    // Failed is checked before the returned command is used, so nothing is sent
-                    // after the queue has given up.
-                    if (pcAutoQueue.Failed) { StopPcAutoMode("No range confirmation"); return; }
-                    if (command != null)
-                    {
-                        // ComTimeout is set before each send.
-                        Osc_Vars.ComTimeout = 1;
-                        if (!Device.SendMessage(new CommandMessage(command.Code, new byte[] { command.Value })))
-                        { StopPcAutoMode("USB command failed"); return; }
-                    }
-                    // The settings are recorded even while busy, so the next idle frame compares
-                    // against the confirmed range and does not reset the search.
-                    pcAutoLastSettings = current;
-                    UpdatePcAutoModeControls(pcAutoQueue.Busy
-                        ? "Waiting for range / settling" : pcAutoMode.Status);
-                    return;
-                }
-                // If the range changed without a queued command, for example from outside auto
-                // mode, the search state no longer matches the device and is restarted.
-                if (pcAutoLastSettings != null && !pcAutoLastSettings.Same(current)) pcAutoMode.ResetSearch();
-                pcAutoLastSettings = current;
-                // The shared sample buffers are copied first, so a later frame cannot change them
-                // during analysis. The 512 length matches the sine and cosine tables.
-                short[] ch1 = new short[512];
-                short[] ch2 = new short[512];
-                Array.Copy(Osc_Vars.CH1_Val, ch1, 512);
-                Array.Copy(Osc_Vars.CH2_Val, ch2, 512);
-                // out_resistor is multiplied by 1000, so analysis receives ohms; a value of 10
-                // becomes 10000.0.
-                CtAutoSample sample = CtAutoSample.Analyze(ch1, ch2, current, Osc_Vars.out_resistor * 1000.0);
-                CtAutoSettings next = pcAutoMode.Evaluate(sample, current);
-                // A null result means keep the current range. Otherwise the queue applies the
-                // change one step at a time, confirming each step on later frames.
-                if (next != null) pcAutoQueue.Begin(next);   // start the ordered change list
-                UpdatePcAutoModeControls(pcAutoMode.Status);
-            }
-            catch (Exception ex)
-            {
-                System.Diagnostics.Debug.WriteLine("PC Auto Mode: " + ex.Message);
-                StopPcAutoMode("Auto measurement stopped");
-            }
+            // The settings are recorded even while busy, so the next idle frame compares
+            // against the confirmed range and does not reset the search.
+            pcAutoLastSettings = current;
+            return pcAutoQueue.Busy;
         }
 
         /// <summary>
@@ -405,27 +229,6 @@ namespace PC_Scope
         int selectedIndex;
         int index_current;
         bool privateDrag = false;
-
-        private LibUsbDotNet.DeviceNotify.IDeviceNotifier UsbDeviceNotifier = LibUsbDotNet.DeviceNotify.DeviceNotifier.OpenDeviceNotifier();
-
-        private String currentDatabaseFileName = String.Empty;
-
-        PcScopeClass Osc_Vars = new PcScopeClass();
-        System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
-        private int error_code = 0;
-        Form2 frm = new Form2();
-        PdfDocument pdf = new PdfDocument();
-        PdfPage pdfPage = new PdfPage();
-        XFont font_baslik = new XFont("Calibri", 20, XFontStyle.Bold);
-        XFont font = new XFont("Calibri", 12, XFontStyle.Bold);
-        XFont font2 = new XFont("Calibri", 10, XFontStyle.Regular);
-        XFont font3 = new XFont("Calibri", 12, XFontStyle.Regular);
-        XFont font4 = new XFont("Verdana", 8, XFontStyle.Regular);
-        int ofset = 50;
-        ListViewItem copy_item = new ListViewItem();
-        bool drag_flag = false;
-
-        private System.ComponentModel.IContainer components = null;
 
         private System.Windows.Forms.DataVisualization.Charting.Chart chart1;
         private System.Windows.Forms.Timer timer_Device_Check;

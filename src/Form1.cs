@@ -184,7 +184,7 @@ namespace PC_Scope
                 CommitAutoScore(true, true, fallbackScore, fallbackSource);
                 return;
             }
-            double score;
+            double score = 0.0;
             // Short-circuit: Score is never called unless both channels are loaded.
             bool valid = a.Loaded && b.Loaded && CtAutoCompareMath.Score(a, b, out score);
             if (!valid) score = 0.0;
@@ -234,7 +234,7 @@ namespace PC_Scope
             // values under 12, 12 and 13 to the earlier steps.
             if (pcAutoOpc.Flag == 14)
             {
-                double score;
+                double score = 0.0;
                 bool valid = a.Loaded && CtAutoCompareMath.Score(a, pcAutoOpcReference, out score);
                 if (!valid) score = 0.0;
                 CommitAutoScore(true, valid, score,

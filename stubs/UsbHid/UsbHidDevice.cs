@@ -1,0 +1,135 @@
+// Replacement of the UsbHid library for PC_Scope: no HID device exists on this machine, so the
+// "device" is the stand-in CT22x device (stubs/ct22x-device) reached over loopback TCP at the
+// address the setting DeviceAddress names. Each HID report is 65 bytes, byte 0 the report id.
+using System;
+using System.Configuration;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using UsbHid.USB.Classes.Messaging;
+
+namespace UsbHid
+{
+    public class UsbHidDevice
+    {
+        public delegate void ConnectedDelegate();
+        public delegate void DisConnectedDelegate();
+        public delegate void DataReceivedDelegate(byte[] data);
+        public delegate void CommunicationErrorDelegate(string message);
+
+        public event ConnectedDelegate OnConnected;
+        public event DisConnectedDelegate OnDisConnected;
+        public event DataReceivedDelegate DataReceived;
+        public event CommunicationErrorDelegate CommunicationError;
+
+        /// <summary>host:port of the stand-in device; the setting DeviceAddress, else the default.</summary>
+        public static string Address = ConfigurationManager.AppSettings["DeviceAddress"] ?? "127.0.0.1:22352";
+
+        private readonly int vendorId, productId;
+        private readonly object sync = new object();
+        private TcpClient client;
+        private NetworkStream stream;
+
+        public UsbHidDevice(int vendorId, int productId)
+        {
+            this.vendorId = vendorId;
+            this.productId = productId;
+        }
+
+        public bool IsDeviceConnected { get { lock (sync) return stream != null; } }
+
+        /// <summary>Opens the link when a device with the same ids answers; true when linked.</summary>
+        public bool Connect()
+        {
+            lock (sync)
+            {
+                if (stream != null) return true;
+                TcpClient tcp = Open(Address, 1000);
+                if (tcp == null) return false;
+                try
+                {
+                    byte[] ids = ReadExactly(tcp.GetStream(), 4);
+                    if (ids == null || ids[0] + 256 * ids[1] != vendorId || ids[2] + 256 * ids[3] != productId)
+                    { tcp.Close(); return false; }
+                    tcp.GetStream().WriteByte(1);
+                }
+                catch (Exception) { tcp.Close(); return false; }
+                client = tcp;
+                stream = tcp.GetStream();
+                new Thread(() => ReadLoop(tcp)) { IsBackground = true, Name = "UsbHid reader" }.Start();
+            }
+            OnConnected?.Invoke();
+            return true;
+        }
+
+        public void Disconnect()
+        {
+            lock (sync) { if (client != null) client.Close(); }
+        }
+
+        /// <summary>Sends one 65-byte output report: report id 0, the command, its parameters.</summary>
+        public bool SendMessage(CommandMessage message)
+        {
+            byte[] report = new byte[65];
+            report[1] = message.Command;
+            if (message.Parameters != null)
+                Array.Copy(message.Parameters, 0, report, 2, Math.Min(message.Parameters.Length, 63));
+            lock (sync)
+            {
+                if (stream == null) return false;
+                try { stream.Write(report, 0, report.Length); return true; }
+                catch (Exception ex) { CommunicationError?.Invoke(ex.Message); return false; }
+            }
+        }
+
+        private void ReadLoop(TcpClient tcp)
+        {
+            try
+            {
+                byte[] report;
+                while ((report = ReadExactly(tcp.GetStream(), 65)) != null)
+                {
+                    try { DataReceived?.Invoke(report); }
+                    catch (Exception ex) { CommunicationError?.Invoke(ex.Message); }
+                }
+            }
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is InvalidOperationException) { }
+            lock (sync)
+            {
+                tcp.Close();
+                if (client != tcp) return;
+                client = null;
+                stream = null;
+            }
+            OnDisConnected?.Invoke();
+        }
+
+        /// <summary>A connected client for host:port, or null when nothing answers in time.</summary>
+        public static TcpClient Open(string address, int timeoutMs)
+        {
+            int colon = address.LastIndexOf(':');
+            TcpClient tcp = new TcpClient();
+            try
+            {
+                if (tcp.ConnectAsync(address.Substring(0, colon), int.Parse(address.Substring(colon + 1))).Wait(timeoutMs))
+                    return tcp;
+            }
+            catch (Exception) { }
+            tcp.Close();
+            return null;
+        }
+
+        /// <summary>Reads exactly count bytes, or returns null when the link closes first.</summary>
+        public static byte[] ReadExactly(Stream from, int count)
+        {
+            byte[] buffer = new byte[count];
+            for (int got = 0; got < count; )
+            {
+                int n = from.Read(buffer, got, count - got);
+                if (n <= 0) return null;
+                got += n;
+            }
+            return buffer;
+        }
+    }
+}
