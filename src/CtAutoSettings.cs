@@ -13,7 +13,11 @@ namespace PC_Scope {
         internal static readonly CtAutoSettings StartRange = Target(4, 3, 2);
         internal readonly int Voltage, Frequency, Resistor;
         CtAutoSettings(int voltage, int frequency, int resistor) { Voltage = voltage; Frequency = frequency; Resistor = resistor; }
-        internal static CtAutoSettings Target(int voltage, int frequency, int resistor) { return new CtAutoSettings(voltage, frequency, resistor); }
+        /// <summary>
+        /// The range to request. Resistor 0 excludes voltages 3 and 4 (V3 and V4), so a target on
+        /// it uses voltage 2 at most.
+        /// </summary>
+        internal static CtAutoSettings Target(int voltage, int frequency, int resistor) { return new CtAutoSettings(resistor == 0 ? Math.Min(voltage, 2) : voltage, frequency, resistor); }
         internal bool Same(CtAutoSettings other) {
             return other != null && Voltage == other.Voltage && Frequency == other.Frequency && Resistor == other.Resistor;
         }

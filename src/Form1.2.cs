@@ -120,7 +120,7 @@ namespace PC_Scope
                 Device.DataReceived += new UsbHid.UsbHidDevice.DataReceivedDelegate(DeviceDataReceived);
                 // The handlers are attached before Connect, so events raised during connection
                 // reach them.
-                Device.Connect();
+                ConnectDevice();
             }
 
             chart1.ChartAreas[0].AxisX.MajorGrid.IntervalType = DateTimeIntervalType.Number;
@@ -430,6 +430,107 @@ namespace PC_Scope
             
         }
 
+        private volatile bool measurementClosing, hasDeviceHeader, hasLiveFrame, UsbConnectOngoing;
+        private int assemblingEpoch, pcAutoHeaderSequence, updateConnectionGeneration;
+        private bool compareLivePair, displayedConnection, dualWasReady;
+
+        private bool IsDesignEnvironment
+        {
+            get { return System.ComponentModel.LicenseManager.UsageMode == System.ComponentModel.LicenseUsageMode.Designtime; }
+        }
+
+        /// <summary>
+        /// Connects while UsbConnectOngoing is raised, so the device-check tick leaves the status
+        /// text to UpdateDeviceConnectionDisplay meanwhile.
+        /// </summary>
+        private bool ConnectDevice()
+        {
+            UsbConnectOngoing = true;
+            try { return Device.Connect(); }
+            finally { UsbConnectOngoing = false; }
+        }
+
+        private void UpdateDeviceConnectionDisplay()
+        {
+            Osc_Vars.connection_ongoing = (byte)(UsbConnectOngoing ? 1 : 0);
+            if (UsbConnectOngoing) toolStripStatusLabel_Conn_Status.Text = "Connecting...";
+        }
+
+        /// <summary>
+        /// The user has acknowledged the high-voltage warning.
+        /// </summary>
+        private void reset_warning()
+        {
+            Osc_Vars.OV_sense = 0;
+            Osc_Vars.OV_sense_flag = 0;
+        }
+
+        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            measurementClosing = true;
+        }
+
+        private void btnClrDebug_Click(object sender, EventArgs e)
+        {
+            rtbDebugMode.Clear();
+        }
+
+        private bool toleranceSyncAttempted;
+
+        /// <summary>
+        /// Sets the Compare switch, audio, tolerance and automatic update boxes from the remembered
+        /// preferences. The guard keeps these assignments from being saved back as changes.
+        /// </summary>
+        private void LoadPcPreferences()
+        {
+            pcPreferences = CtPcPreferences.Load(preferencesPath);
+            bool wasRefreshing = pcAutoRefreshingUi;
+            pcAutoRefreshingUi = true;
+            try
+            {
+                checkBoxCompare.Checked = pcPreferences.Compare;
+                cbAudio.Checked = pcPreferences.Audio;
+                checkBoxAutoUpdate.Checked = pcPreferences.AutoUpdate;
+                if (pcPreferences.Tolerance.HasValue) numericUpDownTolerans.Value = ClampTolerance(pcPreferences.Tolerance.Value);
+            }
+            finally { pcAutoRefreshingUi = wasRefreshing; }
+        }
+
+        private void Preferences_Changed(object sender, EventArgs e)
+        {
+            // The form's own mirroring and loading are not the user's changes.
+            if (pcAutoRefreshingUi) return;
+            pcPreferences.Compare = checkBoxCompare.Checked;
+            pcPreferences.Audio = cbAudio.Checked;
+            pcPreferences.AutoUpdate = checkBoxAutoUpdate.Checked;
+            if (sender == numericUpDownTolerans) pcPreferences.Tolerance = numericUpDownTolerans.Value;
+            try { pcPreferences.Save(preferencesPath); }
+            catch (Exception ex) { CtUsbDiagnostics.Record("Preferences not saved: " + ex.Message); }
+        }
+
+        private decimal ClampTolerance(decimal tolerance)
+        {
+            return Math.Max(numericUpDownTolerans.Minimum, Math.Min(numericUpDownTolerans.Maximum, tolerance));
+        }
+
+        /// <summary>
+        /// Once a session, the remembered tolerance is put back in the box the comparison reads.
+        /// </summary>
+        private void ApplyRememberedTolerance()
+        {
+            if (toleranceSyncAttempted) return;
+            toleranceSyncAttempted = true;
+            if (pcPreferences.Tolerance.HasValue) numericUpDownTolerans.Value = ClampTolerance(pcPreferences.Tolerance.Value);
+        }
+
+        /// <summary>
+        /// The device's tolerance is mirrored only while none is remembered, clamped to the box.
+        /// </summary>
+        private void ReflectDeviceTolerance()
+        {
+            if (!pcPreferences.Tolerance.HasValue) numericUpDownTolerans.Value = ClampTolerance(Osc_Vars.tolerans);
+        }
+
         //event called when a USB device is connected
         private void DeviceOnConnected()
         {
@@ -448,6 +549,65 @@ namespace PC_Scope
         {
             if (measurementClosing || this.IsDisposed) return;
             if (this.InvokeRequired) this.Invoke(method); else method();
+        }
+
+        /// <summary>
+        /// Sends a setting the user changed. Nothing is sent while the form mirrors the device
+        /// (pcAutoRefreshingUi), and ComTimeout holds the mirror back for a second (four device-check
+        /// ticks) so that it does not overwrite the value while the device's echo is pending.
+        /// </summary>
+        private void SendSetting(byte command, int value)
+        {
+            if (pcAutoRefreshingUi) return;
+            Osc_Vars.ComTimeout = 4;
+            SendDeviceCommand(new UsbHid.USB.Classes.Messaging.CommandMessage(command, new byte[] { (byte)value }));
+        }
+
+        private void radioButtonVoltage_CheckedChanged(object sender, EventArgs e)
+        {
+            if (((RadioButton)sender).Checked)
+                SendSetting(0xFD, Array.IndexOf(new[] { radioButtonV1, radioButtonV2, radioButtonV3, radioButtonV4, radioButtonV5 }, sender));
+        }
+
+        private void radioButtonFrequency_CheckedChanged(object sender, EventArgs e)
+        {
+            if (((RadioButton)sender).Checked)
+                SendSetting(0xFC, Array.IndexOf(new[] { radioButtonF1, radioButtonF2, radioButtonF3, radioButtonF4 }, sender));
+        }
+
+        /// <summary>
+        /// SelRes runs opposite to the buttons: 0 is R2, 1 is R1 and 2 is R0.
+        /// </summary>
+        private void radioButtonResistor_CheckedChanged(object sender, EventArgs e)
+        {
+            if (((RadioButton)sender).Checked)
+                SendSetting(0xFB, Array.IndexOf(new[] { radioButtonR2, radioButtonR1, radioButtonR0 }, sender));
+        }
+
+        /// <summary>
+        /// With PC Auto on, Auto restarts and asks for the new probe mode itself.
+        /// </summary>
+        private void radioButtonProbe_CheckedChanged(object sender, EventArgs e)
+        {
+            if (!((RadioButton)sender).Checked || pcAutoRefreshingUi || RestartAutoForProbeChange()) return;
+            SendSetting(0xFF, Array.IndexOf(new[] { rb_single, rb_dual, rb_opc }, sender));
+        }
+
+        private void checkBoxScan_CheckedChanged(object sender, EventArgs e)
+        {
+            SendSetting(sender == checkBoxScan ? (byte)0xFE : (byte)0xF4, ((CheckBox)sender).Checked ? 1 : 0);
+        }
+
+        /// <summary>
+        /// The device takes the enabled ranges inverted: a set bit is a range left out of the scan.
+        /// </summary>
+        private void checkBoxEnable_CheckedChanged(object sender, EventArgs e)
+        {
+            CheckBox[] voltages = { checkBoxEN1, checkBoxEN2, checkBoxEN3, checkBoxEN4, checkBoxEN5 };
+            CheckBox[] boxes = Array.IndexOf(voltages, sender) >= 0 ? voltages : new[] { cbEnF1, cbEnF2, cbEnF3, cbEnF4 };
+            int mask = 0;
+            for (int i = 0; i < boxes.Length; i++) if (!boxes[i].Checked) mask |= 1 << i;
+            SendSetting(boxes == voltages ? (byte)0xF9 : (byte)0xF5, mask);
         }
 
 

@@ -732,7 +732,7 @@ namespace PC_Scope
                 // exists and the ids match.
                 if (!measurementClosing && Device != null && !IsUsbConnected && (e.Device.IdProduct == 22352) && (e.Device.IdVendor == 1155))
                 {
-                    Device.Connect();
+                    ConnectDevice();
                 }
             }
             catch (Exception exception)
@@ -800,5 +800,191 @@ namespace PC_Scope
             }
         }
         
+        /// <summary>
+        /// Plays the pass (true) or fail sound without waiting for it. Tests replace it to hear
+        /// which sound plays.
+        /// </summary>
+        private Action<bool> playSound = passed => (passed ? SystemSounds.Asterisk : SystemSounds.Hand).Play();
+
+        private bool ComparisonEnabled { get { return checkBoxCompare.Checked; } }
+
+        // The pass sound.
+        private void onaySesi() { playSound(true); }
+
+        // The fail sound.
+        private void hataSesi() { playSound(false); }
+
+        /// <summary>
+        /// Clears the shown result with comparison off. The reset leaves sesFlag at 2, so both
+        /// probes are judged again once comparison is back on.
+        /// </summary>
+        private void HideComparisonFeedback()
+        {
+            ResetComparisonResult();
+            labelHar.Visible = false;
+        }
+
+        private string GetSeparator()
+        {
+            return System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+        }
+
+        private void chart1_MouseDown(object sender, MouseEventArgs e)
+        {
+            // A click turns the cursor on and places it; chart1_MouseMove then follows the drag.
+            Osc_Vars.cursor_flag = 1;
+            Osc_Vars.chart_w = chart1.Width;
+            Osc_Vars.chart_h = chart1.Height;
+            for (int i = 10; i < 14; i++) chart1.Series[i].Enabled = true;
+            label17.Visible = label22.Visible = rb_xt.Checked;
+            chart1_MouseMove(sender, e);
+        }
+
+        // A new voltage range rescales the readout, so the cursor is turned off.
+        private void disable_cursor()
+        {
+            Osc_Vars.cursor_flag = 0;
+            for (int i = 10; i < 14; i++) { chart1.Series[i].Enabled = false; chart1.Series[i].Points.Clear(); }
+            label17.Visible = label22.Visible = false;
+        }
+
+        /// <summary>
+        /// Measures one probe (channel 0: CH1_Val/CH2_Val, 1: CH21_Val/CH22_Val): Vrms in V, Irms
+        /// in mA (scaled as the cursor readout), Phase in degrees (voltage against current, a
+        /// capacitor near -90), the series Res in Ohm with Cap in F or End in H, Vmin/Vmax and THD
+        /// ([2 * channel] voltage, [2 * channel + 1] current), the harmonics and ch_status (0 open,
+        /// 1 short, 2 other load). A new contact raises sesFlag and restarts the comparison's waits;
+        /// an open probe lowers both flags, so it is never judged.
+        /// </summary>
+        private void calculate_RLC(int channel)
+        {
+            short[] v = channel == 0 ? Osc_Vars.CH1_Val : Osc_Vars.CH21_Val;
+            short[] c = channel == 0 ? Osc_Vars.CH2_Val : Osc_Vars.CH22_Val;
+            double vSum = 0, iSum = 0;
+            short vMin = 4095, vMax = 0, iMin = 4095, iMax = 0;
+            for (int i = 0; i < 512; i++)
+            {
+                vSum += (v[i] - 2048.0) * (v[i] - 2048.0);
+                iSum += (c[i] - 2048.0) * (c[i] - 2048.0);
+                vMin = Math.Min(vMin, v[i]); vMax = Math.Max(vMax, v[i]);
+                iMin = Math.Min(iMin, c[i]); iMax = Math.Max(iMax, c[i]);
+            }
+            Osc_Vars.Vmin[2 * channel] = vMin; Osc_Vars.Vmax[2 * channel] = vMax;
+            Osc_Vars.Vmin[2 * channel + 1] = iMin; Osc_Vars.Vmax[2 * channel + 1] = iMax;
+            double vrms = Math.Sqrt(vSum / 512) * signal_volt_table[Osc_Vars.CH1VoltDiv] / 2048;
+            double irms = Math.Sqrt(iSum / 512) * signal_volt_table[Osc_Vars.CH1VoltDiv] / (resistor_table[Osc_Vars.SelRes] + Osc_Vars.out_resistor) / 2048;
+            double phase = harmonics(v, channel == 0 ? Osc_Vars.HormonicsV1 : Osc_Vars.HormonicsV2, out Osc_Vars.THD[2 * channel])
+                - harmonics(c, channel == 0 ? Osc_Vars.HormonicsI1 : Osc_Vars.HormonicsI2, out Osc_Vars.THD[2 * channel + 1]);
+            if (phase > 180) phase -= 360;
+            if (phase <= -180) phase += 360;
+            if (irms > 0)
+            {
+                // V / mA gives kOhm. The reactance gives C below 0 and L above.
+                double z = vrms / irms * 1000, x = z * Math.Sin(phase * Math.PI / 180), w = 2 * Math.PI * signal_freq_table[Osc_Vars.TimeDiv];
+                Osc_Vars.Res[channel] = z * Math.Cos(phase * Math.PI / 180);
+                Osc_Vars.Cap[channel] = x < 0 ? -1 / (w * x) : 0;
+                Osc_Vars.End[channel] = x > 0 ? x / w : 0;
+            }
+            else
+            {
+                Osc_Vars.Res[channel] = double.PositiveInfinity;
+                Osc_Vars.Cap[channel] = Osc_Vars.End[channel] = 0;
+            }
+            bool loaded = CtMeasurementMath.HasProbeLoad(v, c);
+            byte status = (byte)(!loaded ? 0 : (vMax - vMin < 100 && iMax - iMin > 2500) ? 1 : 2);
+            // Another contact: loaded or lifted, shorted, or an RMS off by more than a fifth.
+            bool changed = status != Osc_Vars.ch_status[channel] || CtMeasurementMath.NormalizedRatio(vrms, Osc_Vars.Vrms[channel]) < 0.8
+                || CtMeasurementMath.NormalizedRatio(irms, Osc_Vars.Irms[channel]) < 0.8;
+            if (!loaded) Osc_Vars.sesFlag[0] = Osc_Vars.sesFlag[1] = 0;
+            else if (changed || Osc_Vars.sesFlag[channel] == 2)
+            {
+                Osc_Vars.sesFlag[channel] = 1;
+                if (changed) sesTimeout = 0;
+            }
+            Osc_Vars.ch_status[channel] = status;
+            Osc_Vars.Vrms[channel] = vrms;
+            Osc_Vars.Irms[channel] = irms;
+            Osc_Vars.Phase[channel] = phase;
+        }
+
+        /// <summary>
+        /// Amplitudes in counts of harmonics 1 to 31 into h[1..31] (from the sine and cos tables,
+        /// one period in 512 samples), THD in percent of the fundamental, and the phase of the
+        /// fundamental in degrees.
+        /// </summary>
+        private double harmonics(short[] x, double[] h, out double thd)
+        {
+            double phase = 0, sum = 0;
+            for (int k = 1; k < 32; k++)
+            {
+                double s = 0, co = 0;
+                for (int i = 0; i < 512; i++)
+                {
+                    s += (x[i] - 2048) * sine_table[(k * i) & 511];
+                    co += (x[i] - 2048) * cos_table[(k * i) & 511];
+                }
+                h[k] = Math.Sqrt(s * s + co * co) / (256 * 2047.0);
+                if (k == 1) phase = Math.Atan2(co, s) * 180 / Math.PI;
+                else sum += h[k] * h[k];
+            }
+            thd = h[1] > 0 ? Math.Sqrt(sum) / h[1] * 100 : 0;
+            return phase;
+        }
+
+        /// <summary>
+        /// How alike the probes' voltage (0) or current (1) curves are: their correlation, 1 for
+        /// the same shape and falling toward 0. Two flat curves are alike, a flat and a moving one
+        /// are not.
+        /// </summary>
+        private double compare_signals(int kind)
+        {
+            short[] a = kind == 0 ? Osc_Vars.CH1_Val : Osc_Vars.CH2_Val;
+            short[] b = kind == 0 ? Osc_Vars.CH21_Val : Osc_Vars.CH22_Val;
+            double ab = 0, aa = 0, bb = 0;
+            for (int i = 0; i < 512; i++)
+            {
+                double x = a[i] - 2048.0, y = b[i] - 2048.0;
+                ab += x * y; aa += x * x; bb += y * y;
+            }
+            if (aa == 0 || bb == 0) return aa == bb ? 1 : 0;
+            return Math.Max(0, ab / Math.Sqrt(aa * bb));
+        }
+
+        private void show_values()
+        {
+            show_channel(0, labelRes, labelCap, labelPh);
+            // DrawChart shows the probe-2 labels in dual mode only.
+            if (rb_dual.Checked && !checkBoxDB.Checked) show_channel(1, labelRes2, labelCap2, labelPh2);
+        }
+
+        private void show_channel(int channel, Label res, Label cap, Label ph)
+        {
+            string n = Convert.ToString(channel + 1);
+            double phase = Osc_Vars.Phase[channel];
+            if (Osc_Vars.ch_status[channel] != 2)
+            {
+                res.Text = "R" + n + "= " + (Osc_Vars.ch_status[channel] == 1 ? "Short" : "Open");
+                cap.Text = "C" + n + "= -";
+                ph.Text = "Ph" + n + "= -";
+                return;
+            }
+            res.Text = "R" + n + "= " + si(Osc_Vars.Res[channel], "\u03a9");
+            // Within 5 degrees of 0 the load reads as a plain resistor.
+            if (phase < -5) cap.Text = "C" + n + "= " + si(Osc_Vars.Cap[channel], "F");
+            else if (phase > 5) cap.Text = "L" + n + "= " + si(Osc_Vars.End[channel], "H");
+            else cap.Text = "C" + n + "= -";
+            ph.Text = "Ph" + n + "= " + string.Format("{0:N1}", phase) + "\u00b0";
+        }
+
+        // 1500 with "Ohm" gives "1.50kOhm"; three digits as the cursor readout shows them.
+        private static string si(double value, string unit)
+        {
+            string[] prefixes = { "p", "n", "u", "m", "", "k", "M" };
+            int p = 6;
+            while (p > 0 && Math.Abs(value) < 0.9995 * Math.Pow(1000, p - 4)) p--;
+            if (Math.Abs(value) < 1e-12) p = 4;
+            double x = value / Math.Pow(1000, p - 4);
+            return string.Format(Math.Abs(x) < 9.995 ? "{0:N2}" : Math.Abs(x) < 99.95 ? "{0:N1}" : "{0:N0}", x) + prefixes[p] + unit;
+        }
     }
 }

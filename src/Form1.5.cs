@@ -381,5 +381,125 @@ namespace PC_Scope
         private System.Windows.Forms.RadioButton rb_opc;
         private System.Windows.Forms.RadioButton rb_dual;
         private System.Windows.Forms.RadioButton rb_single;
+
+        private Button buttonDatabaseCurveEdit;
+        private DatabaseCurveFrame databaseCurveFrame;
+        private readonly System.Collections.Generic.List<string[]> reportEntries = new System.Collections.Generic.List<string[]>();
+        private string reportPath = System.IO.Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Database Test Report.pdf");
+
+        /// <summary>
+        /// Basic Mode groups Compare, tolerance and audio controls below PC Auto. The Compare tab
+        /// keeps the database controls and the Edit Curve button.
+        /// </summary>
+        private void LayoutDatabasePanel()
+        {
+            GroupBox groupBoxCompare = new GroupBox();
+            groupBoxCompare.Name = "groupBoxCompare";
+            groupBoxCompare.Text = "Compare";
+            groupBoxCompare.Location = new System.Drawing.Point(194, 338);
+            groupBoxCompare.Size = new System.Drawing.Size(95, 125);
+            groupBoxCompare.Font = new System.Drawing.Font("Arial Narrow", 9.75F);
+            checkBoxCompare.Location = new System.Drawing.Point(6, 20);
+            label10.Location = new System.Drawing.Point(6, 45);
+            numericUpDownTolerans.Location = new System.Drawing.Point(6, 65);
+            cbAudio.Location = new System.Drawing.Point(6, 95);
+            groupBoxCompare.Controls.AddRange(new Control[] { checkBoxCompare, label10, numericUpDownTolerans, cbAudio });
+            tabPage_Scope_Setting.Controls.Add(groupBoxCompare);
+
+            groupBoxDB.Text = "Database";
+            checkBoxDB.Location = new System.Drawing.Point(8, 20);
+            checkBoxAT.Location = new System.Drawing.Point(8, 45);
+            listView2.Location = new System.Drawing.Point(6, 75);
+            listView2.Height = 325;
+            buttonDatabaseCurveEdit = new Button();
+            buttonDatabaseCurveEdit.Name = "buttonDatabaseCurveEdit";
+            buttonDatabaseCurveEdit.Text = "Edit Curve";
+            buttonDatabaseCurveEdit.Location = new System.Drawing.Point(156, 20);
+            buttonDatabaseCurveEdit.Size = new System.Drawing.Size(130, 26);
+            buttonDatabaseCurveEdit.Click += new EventHandler(buttonDatabaseCurveEdit_Click);
+            groupBoxDB.Controls.Add(buttonDatabaseCurveEdit);
+            listView2.SelectedIndexChanged += delegate { UpdateDatabaseCurveEditButton(); };
+            UpdateDatabaseCurveEditButton();
+        }
+
+        /// <summary>
+        /// Keeps the last settled single-probe curve for Edit Curve, with the settings, epoch,
+        /// product and time it was taken at.
+        /// </summary>
+        private void CaptureDatabaseCurveFrame()
+        {
+            CtFrameSettings settings = CurrentFrameSettings();
+            if (settings.Probe != 0 || Osc_Vars.Dual_Channel != 0 || !dualFrames.IsChannelReady(0, MeasurementNow)) return;
+            DatabaseCurveFrame frame = new DatabaseCurveFrame { Settings = settings, Epoch = dualFrames.Epoch, Product = Osc_Vars.product_id, Time = MeasurementNow };
+            Array.Copy(Osc_Vars.CH1_Val, frame.Voltage, 512);
+            Array.Copy(Osc_Vars.CH2_Val, frame.Current, 512);
+            databaseCurveFrame = frame;
+        }
+
+        /// <summary>
+        /// Edit Curve needs a connected device, Database Mode, one selected point and a fresh frame:
+        /// one taken since the last settings change, from this product, at most 1.5 s ago.
+        /// </summary>
+        private bool DatabaseCurveEditable()
+        {
+            DatabaseCurveFrame frame = databaseCurveFrame;
+            return IsUsbConnected && checkBoxDB.Checked && listView2.SelectedItems.Count == 1 && frame != null &&
+                frame.Epoch == dualFrames.Epoch && frame.Product == Osc_Vars.product_id &&
+                (MeasurementNow - frame.Time).TotalMilliseconds <= 1500;
+        }
+
+        private void UpdateDatabaseCurveEditButton()
+        {
+            // Called before LayoutDatabasePanel has created the button.
+            if (buttonDatabaseCurveEdit == null) return;
+            buttonDatabaseCurveEdit.Enabled = DatabaseCurveEditable();
+        }
+
+        /// <summary>
+        /// Writes the captured frame into the selected point only: the voltage, frequency and
+        /// resistor ids, then the 512 voltage and the 512 current samples.
+        /// </summary>
+        private void buttonDatabaseCurveEdit_Click(object sender, EventArgs e)
+        {
+            if (!DatabaseCurveEditable()) return;
+            DatabaseCurveFrame frame = databaseCurveFrame;
+            DatabaseCurveEditPlan plan = new DatabaseCurveEditPlan { Item = listView2.SelectedItems[0], Name = listView2.SelectedItems[0].Text,
+                Data = frame.Settings.Voltage + "," + frame.Settings.Frequency + "," + frame.Settings.Resistor + "," +
+                    string.Join(",", frame.Voltage) + "," + string.Join(",", frame.Current) };
+            plan.Item.Tag = plan.Data;
+        }
+
+        /// <summary>
+        /// Adds entry index (test number, result, impedance difference, probe 1's values, time) to
+        /// the report and saves it. A saved PdfDocument cannot be changed, so every entry is drawn
+        /// again into a new document; each page takes the entries that fit above its bottom margin.
+        /// </summary>
+        private void pdf_report_process(int index)
+        {
+            reportEntries.Add(new string[] { "Test " + (index + 1), Osc_Vars.test_result ? "Passed" : "Failed", labelHar.Text,
+                labelRes.Text + "    " + labelCap.Text + "    " + labelPh.Text, DateTime.Now.ToString() });
+            pdf = new PdfDocument();
+            XGraphics gfx = null;
+            foreach (string[] entry in reportEntries)
+            {
+                if (gfx == null || ofset > pdfPage.Height.Point - 60)
+                {
+                    if (gfx != null) gfx.Dispose();
+                    pdfPage = pdf.AddPage();
+                    gfx = XGraphics.FromPdfPage(pdfPage);
+                    gfx.DrawString("Database Auto Test Report", font_baslik, XBrushes.Black, 50, 50);
+                    ofset = 90;
+                }
+                gfx.DrawString(entry[0], font, XBrushes.Black, 50, ofset);
+                gfx.DrawString(entry[1], font, entry[1] == "Passed" ? XBrushes.Green : XBrushes.Red, 120, ofset);
+                gfx.DrawString(entry[2], font3, XBrushes.Black, 200, ofset);
+                gfx.DrawString(entry[3], font2, XBrushes.Black, 50, ofset + 15);
+                gfx.DrawString(entry[4], font4, XBrushes.Gray, 420, ofset);
+                ofset += 35;
+            }
+            gfx.Dispose();
+            pdf.Save(reportPath);
+        }
     }
 }

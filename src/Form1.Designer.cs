@@ -66,6 +66,7 @@ namespace PC_Scope
             chart1.Size = new Size(660, 660);
             chart1.Name = "chart1";
             chart1.MouseMove += new MouseEventHandler(chart1_MouseMove);
+            chart1.MouseDown += new MouseEventHandler(chart1_MouseDown);
             panel1.Location = new Point(0, 0);
             panel1.Size = new Size(668, 668);
             panel1.Name = "panel1";
@@ -105,6 +106,18 @@ namespace PC_Scope
             cbScanF = Check("cbScanF", "Scan", 20); cbEnF1 = Check("cbEnF1", "F1", 40); cbEnF2 = Check("cbEnF2", "F2", 60);
             cbEnF3 = Check("cbEnF3", "F3", 80); cbEnF4 = Check("cbEnF4", "F4", 100);
             Group(gBEnF, "Frequency Scan", 100, 270, 90, 126, cbScanF, cbEnF1, cbEnF2, cbEnF3, cbEnF4);
+            foreach (RadioButton button in new[] { radioButtonV1, radioButtonV2, radioButtonV3, radioButtonV4, radioButtonV5 })
+                button.CheckedChanged += new System.EventHandler(radioButtonVoltage_CheckedChanged);
+            foreach (RadioButton button in new[] { radioButtonF1, radioButtonF2, radioButtonF3, radioButtonF4 })
+                button.CheckedChanged += new System.EventHandler(radioButtonFrequency_CheckedChanged);
+            foreach (RadioButton button in new[] { radioButtonR2, radioButtonR1, radioButtonR0 })
+                button.CheckedChanged += new System.EventHandler(radioButtonResistor_CheckedChanged);
+            foreach (RadioButton button in new[] { rb_single, rb_dual, rb_opc })
+                button.CheckedChanged += new System.EventHandler(radioButtonProbe_CheckedChanged);
+            checkBoxScan.CheckedChanged += new System.EventHandler(checkBoxScan_CheckedChanged);
+            cbScanF.CheckedChanged += new System.EventHandler(checkBoxScan_CheckedChanged);
+            foreach (CheckBox box in new[] { checkBoxEN1, checkBoxEN2, checkBoxEN3, checkBoxEN4, checkBoxEN5, cbEnF1, cbEnF2, cbEnF3, cbEnF4 })
+                box.CheckedChanged += new System.EventHandler(checkBoxEnable_CheckedChanged);
             button1 = new Button { Name = "button1", Text = "Save Image", Location = new Point(194, 270), Size = new Size(95, 28) };
             button1.Click += new System.EventHandler(button1_Click);
             btn_convert = new Button { Name = "btn_convert", Text = "Convert", Location = new Point(194, 304), Size = new Size(95, 28), Visible = false };
@@ -119,6 +132,9 @@ namespace PC_Scope
             checkBoxAT = Check("checkBoxAT", "Auto Test", 120);
             checkBoxDB.Width = checkBoxAT.Width = 140;
             listView2 = new ListView { Name = "listView2", Location = new Point(6, 150), Size = new Size(280, 250), View = View.Details, FullRowSelect = true };
+            checkBoxCompare.CheckedChanged += new System.EventHandler(Preferences_Changed);
+            cbAudio.CheckedChanged += new System.EventHandler(Preferences_Changed);
+            numericUpDownTolerans.ValueChanged += new System.EventHandler(Preferences_Changed);
             Group(groupBoxDB, "Compare", 0, 0, 292, 410, checkBoxCompare, label10, numericUpDownTolerans, cbAudio, checkBoxDB, checkBoxAT, listView2);
             tabPage_compare.Controls.Add(groupBoxDB);
 
@@ -127,6 +143,7 @@ namespace PC_Scope
             label19 = new Label { Name = "label19", Text = "PC Software Version 1.22", Location = new Point(6, 35), Size = new Size(280, 20) };
             lbl_version = new Label { Name = "lbl_version", Text = "Device Firmware", Location = new Point(6, 58), Size = new Size(280, 20) };
             checkBoxAutoUpdate = new CheckBox { Name = "checkBoxAutoUpdate", Text = "Check updates automatically", Location = new Point(6, 82), Size = new Size(280, 22), Checked = true };
+            checkBoxAutoUpdate.CheckedChanged += new System.EventHandler(Preferences_Changed);
             btn_update = new Button { Name = "btn_update", Text = "What's New / Check Updates", Location = new Point(6, 20), Size = new Size(268, 26) };
             btn_update.Click += new System.EventHandler(Software_Update_Check);
             label38 = new Label { Name = "label38", Location = new Point(6, 50), Size = new Size(268, 36) };
@@ -139,6 +156,7 @@ namespace PC_Scope
             label30 = new Label { Name = "label30", Text = "Debug", Location = new Point(6, 325), AutoSize = true, Visible = false };
             rtbDebugMode = new RichTextBox { Name = "rtbDebugMode", Location = new Point(6, 345), Size = new Size(280, 90), Visible = false };
             btnClrDebug = new Button { Name = "btnClrDebug", Text = "Clear", Location = new Point(6, 440), Size = new Size(80, 24), Visible = false };
+            btnClrDebug.Click += new System.EventHandler(btnClrDebug_Click);
             tabPage_About.Controls.AddRange(new Control[] { label_device_name, label19, lbl_version, checkBoxAutoUpdate, gb_update, cbDebugF, checkBoxDebugMode, label30, rtbDebugMode, btnClrDebug });
 
             // Debug tab (removed at run time by Form1_Load).
@@ -185,6 +203,7 @@ namespace PC_Scope
             Name = "Form1";
             Text = "PC_Scope";
             Load += new System.EventHandler(Form1_Load);
+            FormClosing += new FormClosingEventHandler(Form1_FormClosing);
         }
 
         private static RadioButton Radio(string name, string text, int y)

@@ -709,5 +709,103 @@ namespace PC_Scope
                 StopPcAutoMode("Auto measurement stopped");
             }
         }
+
+        private int pcAutoBProbeStage, pcAutoWeakBFrames;
+        private DateTime pcAutoBProbeAt, pcAutoWeakBAbsentAt, pcAutoModeSentAt;
+        private CtAutoSettings pcAutoBRestoreRange, pcAutoReferenceRange;
+        private bool pcAutoBProbeDone, pcAutoWeakBProbed, pcAutoModePending, pcAutoWasLocked, pcAutoInitialBSeen;
+        private CtAutoTrace pcAutoOpcReference;
+        // The probe mode Auto was started in: 0 single, 1 dual, 2 OPC.
+        private byte pcAutoProbeMode;
+
+        private bool PcAutoOwnsComparison { get { return pcAutoMode.Enabled && pcAutoProbeMode != 0; } }
+
+        private bool PcAutoOwnsOpcReference { get { return pcAutoMode.Enabled && pcAutoProbeMode == 2; } }
+
+        // The device's probe mode from the last header. As in CurrentFrameSettings, a nonzero
+        // Dual_Mode2 takes precedence.
+        private byte ActualProbeMode
+        {
+            get { return Osc_Vars.Dual_Mode2 != (byte)0 ? Osc_Vars.Dual_Mode2 : Osc_Vars.Dual_Mode; }
+        }
+
+        // Auto runs OPC itself on single-probe frames, so only Dual puts the device in another mode.
+        private byte PcAutoPhysicalMode { get { return pcAutoProbeMode == 1 ? (byte)1 : (byte)0; } }
+
+        private bool AutoPhysicalModeReady()
+        {
+            // A header that reports the requested mode confirms it.
+            if (pcAutoModePending && ActualProbeMode == PcAutoPhysicalMode) pcAutoModePending = false;
+            return !pcAutoModePending;
+        }
+
+        private void BeginAutoComparison()
+        {
+            pcAutoProbeMode = (byte)(rb_opc.Checked ? 2 : rb_dual.Checked ? 1 : 0);
+            pcAutoWasLocked = pcAutoInitialBSeen = false;
+            ResetAutoEvidence(true);
+            // Sent even when the last header already shows the mode, since that header may predate
+            // a change still on its way. Until a header confirms the mode no frame is judged, and
+            // RefreshPcAutoModeState stops Auto after 3 s without it.
+            pcAutoModeSentAt = MeasurementNow;
+            pcAutoModePending = SendDeviceCommand(new UsbHid.USB.Classes.Messaging.CommandMessage(0xFF, new byte[] { PcAutoPhysicalMode }));
+            if (!pcAutoModePending) StopPcAutoMode("USB command failed");
+        }
+
+        private void EndAutoComparison(bool restoreOpc, bool restoreOpcReference)
+        {
+            pcAutoModePending = false;
+            ResetAutoEvidence(true);
+            if (pcAutoProbeMode != 0) ResetComparisonResult();
+            // Auto ran OPC on single-probe frames. Turning Auto off hands OPC back to the device.
+            if (restoreOpc && restoreOpcReference)
+                SendDeviceCommand(new UsbHid.USB.Classes.Messaging.CommandMessage(0xFF, new byte[] { 2 }));
+        }
+
+        private void SetAutoProbeDisplay()
+        {
+            // The probe buttons show the mode Auto was started in, not the device's.
+            if (pcAutoProbeMode == 1) rb_dual.Checked = true;
+            else if (pcAutoProbeMode == 2) rb_opc.Checked = true;
+            else rb_single.Checked = true;
+        }
+
+        private void ResetAutoEvidence(bool opc)
+        {
+            pcAutoComparison.Reset();
+            pcAutoHistory.Reset();
+            pcAutoBProbeStage = pcAutoWeakBFrames = 0;
+            pcAutoBProbeDone = pcAutoWeakBProbed = false;
+            pcAutoBProbeAt = pcAutoWeakBAbsentAt = DateTime.MinValue;
+            // With opc the OPC reference and its range go too.
+            if (!opc) return;
+            pcAutoOpc.Reset();
+            pcAutoOpcReference = null;
+            pcAutoReferenceRange = null;
+        }
+
+        private void ObserveAutoEvidence(byte channel)
+        {
+            // Probe 2's traces from settled frames go into the scan history.
+            if (channel == 1 && pcAutoProbeMode == 1 && dualFrames.IsChannelReady(1, MeasurementNow))
+                pcAutoHistory.ObserveB(pcAutoTraces[1]);
+        }
+
+        private bool FreshPair(DateTime now)
+        {
+            // Both probes' latest traces come from the frame gate's current, settled epoch.
+            CtAutoTrace a = pcAutoTraces[0], b = pcAutoTraces[1];
+            return a != null && b != null && dualFrames.IsReady(now) &&
+                a.Epoch == dualFrames.Epoch && b.Epoch == a.Epoch;
+        }
+
+        private bool WaitForInitialB()
+        {
+            // In Dual the search holds on its first range until probe 2 has settled there, so the
+            // scan history starts with probe 2 on the start range.
+            if (pcAutoProbeMode != 1 || pcAutoInitialBSeen) return false;
+            pcAutoInitialBSeen = dualFrames.IsChannelReady(1, MeasurementNow);
+            return !pcAutoInitialBSeen;
+        }
     }
 }

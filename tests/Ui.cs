@@ -7,6 +7,9 @@ using Ct22xStandIn;
 using Microsoft.Win32;
 using PC_Scope;
 
+// The forms share one UI thread and the device address, so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PC_Scope.Tests
 {
     /// <summary>
@@ -71,10 +74,18 @@ namespace PC_Scope.Tests
         }
 
         /// <summary>A Form1 created and loaded (shown) as Program does it, linked to the given address.</summary>
-        internal static Form1 OpenForm(string deviceAddress = "127.0.0.1:1")
+        internal static Form1 OpenForm(string deviceAddress = "127.0.0.1:1", Action<Form1> beforeLoad = null)
         {
             UsbHid.UsbHidDevice.Address = deviceAddress;
-            return Run(() => { Form1 form = new Form1(); form.Show(); return form; });
+            return Run(() =>
+            {
+                Form1 form = new Form1();
+                // Each form keeps its preferences in a file of its own unless the test names one.
+                Set(form, "preferencesPath", System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".cfg"));
+                beforeLoad?.Invoke(form);
+                form.Show();
+                return form;
+            });
         }
 
         internal static Ct22xDevice StartDevice(Ct22xOptions options = null)

@@ -1,7 +1,7 @@
 // Replacement of LibUsbDotNet's device notifier for PC_Scope: no USB bus exists on this machine,
 // so it looks once a second for the stand-in CT22x device at the address UsbHidDevice.Address
-// names (the setting DeviceAddress) and reports the device arriving or leaving with the ids the
-// device announces.
+// names (the setting DeviceAddress) and reports the device there (arrived) or gone with the ids
+// the device announces.
 using System;
 using System.Threading;
 using LibUsbDotNet.DeviceNotify.Info;
@@ -58,7 +58,9 @@ namespace LibUsbDotNet.DeviceNotify
                 while (true)
                 {
                     UsbDeviceNotifyInfo seen = Probe();
-                    if (seen != null && present == null)
+                    // A device that is there is reported at every look, since one unplugged and
+                    // plugged back between two looks would otherwise go unnoticed.
+                    if (seen != null)
                         handlers?.Invoke(this, new DeviceNotifyEventArgs(EventType.DeviceArrival, seen));
                     else if (seen == null && present != null)
                         handlers?.Invoke(this, new DeviceNotifyEventArgs(EventType.DeviceRemoveComplete, present));

@@ -1,7 +1,11 @@
 // Replacement of the UsbHid library for PC_Scope: no HID device exists on this machine, so the
 // "device" is the stand-in CT22x device (stubs/ct22x-device) reached over loopback TCP at the
 // address the setting DeviceAddress names. Each HID report is 65 bytes, byte 0 the report id.
+// As a HID driver does, it buffers at most InputBufferSize input reports (the oldest are dropped
+// while nobody reads), and raises its events on the thread that created the device, when that
+// thread has a synchronization context (a WinForms UI thread).
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Net.Sockets;
@@ -25,8 +29,10 @@ namespace UsbHid
         /// <summary>host:port of the stand-in device; the setting DeviceAddress, else the default.</summary>
         public static string Address = ConfigurationManager.AppSettings["DeviceAddress"] ?? "127.0.0.1:22352";
 
+        public const int InputBufferSize = 64;
         private readonly int vendorId, productId;
         private readonly object sync = new object();
+        private readonly SynchronizationContext context = SynchronizationContext.Current;
         private TcpClient client;
         private NetworkStream stream;
 
@@ -56,9 +62,11 @@ namespace UsbHid
                 catch (Exception) { tcp.Close(); return false; }
                 client = tcp;
                 stream = tcp.GetStream();
-                new Thread(() => ReadLoop(tcp)) { IsBackground = true, Name = "UsbHid reader" }.Start();
+                Queue<byte[]> input = new Queue<byte[]>();
+                new Thread(() => ReadLoop(tcp, input)) { IsBackground = true, Name = "UsbHid reader" }.Start();
+                new Thread(() => DeliverLoop(input)) { IsBackground = true, Name = "UsbHid events" }.Start();
             }
-            OnConnected?.Invoke();
+            Raise(() => OnConnected?.Invoke());
             return true;
         }
 
@@ -82,26 +90,54 @@ namespace UsbHid
             }
         }
 
-        private void ReadLoop(TcpClient tcp)
+        private void ReadLoop(TcpClient tcp, Queue<byte[]> input)
         {
             try
             {
                 byte[] report;
                 while ((report = ReadExactly(tcp.GetStream(), 65)) != null)
-                {
-                    try { DataReceived?.Invoke(report); }
-                    catch (Exception ex) { CommunicationError?.Invoke(ex.Message); }
-                }
+                    lock (input)
+                    {
+                        if (input.Count == InputBufferSize) input.Dequeue();
+                        input.Enqueue(report);
+                        Monitor.Pulse(input);
+                    }
             }
             catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is InvalidOperationException) { }
             lock (sync)
             {
                 tcp.Close();
-                if (client != tcp) return;
-                client = null;
-                stream = null;
+                if (client == tcp) { client = null; stream = null; }
             }
-            OnDisConnected?.Invoke();
+            // null marks the end of the link for DeliverLoop.
+            lock (input) { input.Enqueue(null); Monitor.Pulse(input); }
+        }
+
+        /// <summary>Hands the buffered reports to DataReceived; once the link has closed, raises OnDisConnected.</summary>
+        private void DeliverLoop(Queue<byte[]> input)
+        {
+            while (true)
+            {
+                byte[] report;
+                lock (input)
+                {
+                    while (input.Count == 0) Monitor.Wait(input);
+                    report = input.Dequeue();
+                }
+                if (report == null) break;
+                Raise(() =>
+                {
+                    try { DataReceived?.Invoke(report); }
+                    catch (Exception ex) { CommunicationError?.Invoke(ex.Message); }
+                });
+            }
+            Raise(() => OnDisConnected?.Invoke());
+        }
+
+        private void Raise(Action handler)
+        {
+            if (context == null) handler();
+            else context.Send(delegate { handler(); }, null);
         }
 
         /// <summary>A connected client for host:port, or null when nothing answers in time.</summary>
