@@ -265,6 +265,82 @@ namespace PC_Scope
                 if (!IsDisposed && !measurementClosing) btn_update.Enabled = true;
             }
         }
+
+        private bool updateChecking;
+        private Ct22xReleaseNotesForm updateNotesWindow;
+        private Task updateNotificationTask;
+
+        /// <summary>
+        /// The check reports the serial and firmware as the window shows them, and DrawChart
+        /// writes those, so it waits for the session's first curve.
+        /// </summary>
+        private async void StartAutomaticUpdateCheck()
+        {
+            while (!hasLiveFrame && IsUsbConnected && !measurementClosing) await Task.Delay(50);
+            if (checkBoxAutoUpdate.Checked) Software_Update_Check(this);
+        }
+
+        /// <summary>
+        /// Reports the check to the vendor's server. It runs off the UI thread, and a report that
+        /// fails is only logged.
+        /// </summary>
+        private void NotifyExistingUpdateCheck(string serial, string model, string pc, string firmware, bool automatic)
+        {
+            string url = "https://www.vendor.example/update/report?serial=" + Uri.EscapeDataString(serial.Replace("SN:", "").Trim()) +
+                "&model=" + Uri.EscapeDataString(model.TrimStart(' ', '-')) + "&pc=" + Ct22xUpdates.Format(Ct22xUpdates.ParseVersion(pc)) +
+                "&firmware=" + Ct22xUpdates.Format(Ct22xUpdates.ParseVersion(firmware)) + "&automatic=" + (automatic ? "true" : "false");
+            try { updateTextReader(url); }
+            catch (Exception ex) { CtUsbDiagnostics.Record("Update check report failed: " + ex.Message); }
+        }
+
+        /// <summary>
+        /// Offers a download for each version newer than the installed one. The website is offered
+        /// too, and also when a feed could not be read.
+        /// </summary>
+        private void ApplyUpdateSnapshot(Ct22xUpdateSnapshot snapshot, Version pc, Version firmware)
+        {
+            bool newPc = snapshot.Pc != null && pc != null && snapshot.Pc.Version > pc;
+            bool newFirmware = snapshot.Firmware != null && snapshot.Firmware.Version > firmware;
+            bool failed = snapshot.Pc == null || snapshot.Firmware == null;
+            Osc_Vars.update_available_flag = newPc || newFirmware;
+            // The device-check tick looks for the flag as soon as the check starts, before this
+            // background check ends, so the About tab is shown here.
+            if (Osc_Vars.update_available_flag) tabControl1.SelectedIndex = 2;
+            btn_dw_pc.Tag = newPc ? snapshot.Pc.DownloadUrl : null;
+            btn_dw_fr.Tag = newFirmware ? snapshot.Firmware.DownloadUrl : null;
+            btn_dw_pc.Visible = newPc;
+            btn_dw_fr.Visible = newFirmware;
+            btn_visit.Visible = Osc_Vars.update_available_flag || failed;
+            gb_update.Visible = true;
+            label38.ForeColor = Osc_Vars.update_available_flag ? Color.Green : failed ? Color.Red : SystemColors.ControlText;
+            label38.Text = Osc_Vars.update_available_flag ? "New Update Available" :
+                failed ? "Could not check for updates. Please try again later." : "PC software and firmware are up to date.";
+        }
+
+        private void ShowUpdateReleaseNotes()
+        {
+            // An open window is brought to the front and reloaded instead of opened twice.
+            if (updateNotesWindow != null && !updateNotesWindow.IsDisposed)
+            {
+                updateNotesWindow.Activate();
+                updateNotesWindow.RefreshReleaseHistory();
+                return;
+            }
+            updateNotesWindow = new Ct22xReleaseNotesForm(Osc_Vars.product_id, Ct22xUpdates.ParseVersion(label19.Text),
+                new Version(1, Osc_Vars.mcu_version), updateTextReader);
+            updateNotesWindow.Show(this);
+        }
+
+        private void btn_dw_pc_Click(object sender, EventArgs e) { OpenUpdateLink(btn_dw_pc.Tag as string); }
+        private void btn_dw_fr_Click(object sender, EventArgs e) { OpenUpdateLink(btn_dw_fr.Tag as string); }
+        private void btn_visit_Click(object sender, EventArgs e) { OpenUpdateLink("https://www.vendor.example/"); }
+
+        private void OpenUpdateLink(string url)
+        {
+            // With shell execute, the URL opens in the default browser.
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+            catch (Exception) { MessageBox.Show(this, "The link could not be opened. Please try again.", "Updates", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+        }
     }
 
     internal static class CtUsbDiagnostics

@@ -150,6 +150,9 @@ namespace PC_Scope
             btn_dw_pc = new Button { Name = "btn_dw_pc", Text = "Download PC Software", Location = new Point(6, 90), Size = new Size(268, 26), Visible = false };
             btn_dw_fr = new Button { Name = "btn_dw_fr", Text = "Download Firmware", Location = new Point(6, 120), Size = new Size(268, 26), Visible = false };
             btn_visit = new Button { Name = "btn_visit", Text = "Visit Website", Location = new Point(6, 150), Size = new Size(268, 26), Visible = false };
+            btn_dw_pc.Click += new System.EventHandler(btn_dw_pc_Click);
+            btn_dw_fr.Click += new System.EventHandler(btn_dw_fr_Click);
+            btn_visit.Click += new System.EventHandler(btn_visit_Click);
             Group(gb_update, "Updates", 6, 110, 280, 185, btn_update, label38, btn_dw_pc, btn_dw_fr, btn_visit);
             cbDebugF = new CheckBox { Name = "cbDebugF", Text = "Debug", Location = new Point(6, 300), AutoSize = true };
             checkBoxDebugMode = new CheckBox { Name = "checkBoxDebugMode", Text = "Debug mode", Location = new Point(90, 300), AutoSize = true };

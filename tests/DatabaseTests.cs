@@ -39,10 +39,11 @@ namespace PC_Scope.Tests
                 Ui.Run(() =>
                 {
                     Ui.Get<CheckBox>(form, "checkBoxCompare").Checked = true;
+                    Ui.Get<CheckBox>(form, "cbAudio").Checked = false;
                     Ui.Get<RadioButton>(form, "rb_dual").Checked = true;
                 });
-                // Probe 2's curve is the reference that Database Mode keeps.
-                Assert.True(Ui.WaitFor(() => CtMeasurementMath.HasProbeLoad(vars.CH21_Val, vars.CH22_Val)));
+                // Probe 2's curve, written whole (its last sample too), is the reference that Database Mode keeps.
+                Assert.True(Ui.WaitFor(() => vars.CH21_Val[511] != 0 && CtMeasurementMath.HasProbeLoad(vars.CH21_Val, vars.CH22_Val)));
                 Ui.Run(() =>
                 {
                     Ui.Get<CheckBox>(form, "checkBoxDB").Checked = true;

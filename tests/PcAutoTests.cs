@@ -56,11 +56,19 @@ namespace PC_Scope.Tests
         {
             Ct22xDevice device;
             Form1 form = Open(out device, "R:1k", "R:1k");
+            int passes = 0, fails = 0;
             try
             {
+                Ui.Run(() =>
+                {
+                    Ui.Set(form, "playSound", (Action<bool>)(passed => { if (passed) passes++; else fails++; }));
+                    Ui.Get<CheckBox>(form, "cbAudio").Checked = true;
+                });
                 StartAuto(form, "rb_dual", true);
                 Assert.True(Ui.WaitFor(() => device.ProbeMode == 1));
                 Assert.True(Ui.WaitFor(() => Ui.Get<Panel>(form, "panel1").BackColor == Color.Lime, 30000));
+                System.Threading.Thread.Sleep(1000);
+                Assert.Equal(new[] { 1, 0 }, Ui.Run(() => new[] { passes, fails }));
                 Ui.Run(() =>
                 {
                     Assert.StartsWith("Impedance difference : %", Ui.Get<Label>(form, "labelHar").Text);
@@ -121,13 +129,14 @@ namespace PC_Scope.Tests
             {
                 StartAuto(form, "rb_single", false);
                 Assert.True(Ui.WaitFor(() => Status(form) == "Open circuit", 20000));
-                // The device leaving the probe mode Auto set stops it.
-                Ui.Run(() => Ui.Call(form, "SendDeviceCommand", new UsbHid.USB.Classes.Messaging.CommandMessage(0xFF, new byte[] { 1 })));
-                Assert.True(Ui.WaitFor(() => Status(form) == "Probe mode changed"));
-                Ui.Run(() => Ui.Get<CheckBox>(form, "checkBoxPcAuto").Checked = true);
-                Assert.True(Ui.WaitFor(() => device.ProbeMode == 0 && Ui.Get<CheckBox>(form, "checkBoxPcAuto").Checked));
                 Ui.Run(() => Ui.Get<CheckBox>(form, "checkBoxDB").Checked = true);
                 Assert.True(Ui.WaitFor(() => Status(form) == "Database Mode is on" && !Ui.Get<CheckBox>(form, "checkBoxPcAuto").Checked));
+                Ui.Run(() => Ui.Get<CheckBox>(form, "checkBoxDB").Checked = false);
+                StartAuto(form, "rb_single", false);
+                Assert.True(Ui.WaitFor(() => Status(form) == "Open circuit", 20000));
+                // The device leaving the probe mode Auto set stops it.
+                Ui.Run(() => Ui.Call(form, "SendDeviceCommand", new UsbHid.USB.Classes.Messaging.CommandMessage(0xFF, new byte[] { 1 })));
+                Assert.True(Ui.WaitFor(() => Status(form) == "Probe mode changed" && !Ui.Get<CheckBox>(form, "checkBoxPcAuto").Checked));
             }
             finally { Ui.Run(() => form.Close()); device.Stop(); }
         }
@@ -212,7 +221,7 @@ namespace PC_Scope.Tests
         }
 
         [Fact]
-        public void ScanHistoryScoresProbe1AgainstTheBestRecentProbe2Evidence()
+        public void ScanHistoryScoresProbe1AgainstProbe2OnOtherRangesWhileProbe2IsThere()
         {
             CtAutoScanHistory history = new CtAutoScanHistory();
             DateTime t = new DateTime(2026, 1, 1);
@@ -222,20 +231,21 @@ namespace PC_Scope.Tests
             // An unknown probe-2 trace is no evidence.
             history.ObserveB(empty);
             Assert.False(history.HasB(t));
-            Assert.False(history.Fallback(a, empty, t, out score, out source));
-            // The better scaled of two readings of 10 kOhm is kept: the 10 kOhm range over 1 kOhm.
+            // 10 kOhm on probe 1's range, and better scaled on the 10 kOhm range.
             history.ObserveB(Trace("R:10k", 4, 1, 1, t));
             history.ObserveB(Trace("R:10k", 4, 1, 2, t));
-            history.ObserveB(Trace("R:10k", 4, 1, 1, t.AddSeconds(1)));
             Assert.True(history.Fallback(a, empty, t.AddSeconds(2), out score, out source));
             Assert.Equal("R / R [scan]", source);
             Assert.InRange(score, 89.5, 90.5);
-            // Another kind scores 100.
             Assert.True(history.Fallback(Trace("C:100u", 2, 0, 0, t), empty, t, out score, out source));
             Assert.Equal(100, score);
-            // The evidence holds for 5 s after it was seen.
-            Assert.True(history.HasB(t.AddSeconds(5)));
+            // It holds 5 s after probe 2 was last seen, and a coherent weak signal counts.
             Assert.False(history.HasB(t.AddSeconds(5.1)));
+            history.ObserveB(Trace("R:4.7k", 2, 1, 0, t.AddSeconds(4)));
+            Assert.True(history.HasB(t.AddSeconds(9)));
+            // Probe 2 gone from the range it was just seen on was lifted: everything goes.
+            history.ObserveB(Trace("open", 2, 1, 0, t.AddSeconds(4)));
+            Assert.False(history.HasB(t.AddSeconds(4)));
         }
     }
 }

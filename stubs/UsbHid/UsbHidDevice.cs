@@ -1,8 +1,8 @@
 // Replacement of the UsbHid library for PC_Scope: no HID device exists on this machine, so the
 // "device" is the stand-in CT22x device (stubs/ct22x-device) reached over loopback TCP at the
 // address the setting DeviceAddress names. Each HID report is 65 bytes, byte 0 the report id.
-// As a HID driver does, it buffers at most InputBufferSize input reports (the oldest are dropped
-// while nobody reads), and raises its events on the thread that created the device, when that
+// As a HID driver does, it buffers at most InputBufferSize input reports (the oldest curves are
+// dropped while nobody reads), and raises its events on the thread that created the device, when that
 // thread has a synchronization context (a WinForms UI thread).
 using System;
 using System.Collections.Generic;
@@ -29,7 +29,7 @@ namespace UsbHid
         /// <summary>host:port of the stand-in device; the setting DeviceAddress, else the default.</summary>
         public static string Address = ConfigurationManager.AppSettings["DeviceAddress"] ?? "127.0.0.1:22352";
 
-        public const int InputBufferSize = 64;
+        public const int InputBufferSize = 128;
         private readonly int vendorId, productId;
         private readonly object sync = new object();
         private readonly SynchronizationContext context = SynchronizationContext.Current;
@@ -47,6 +47,7 @@ namespace UsbHid
         /// <summary>Opens the link when a device with the same ids answers; true when linked.</summary>
         public bool Connect()
         {
+            Queue<byte[]> input;
             lock (sync)
             {
                 if (stream != null) return true;
@@ -62,11 +63,12 @@ namespace UsbHid
                 catch (Exception) { tcp.Close(); return false; }
                 client = tcp;
                 stream = tcp.GetStream();
-                Queue<byte[]> input = new Queue<byte[]>();
+                input = new Queue<byte[]>();
                 new Thread(() => ReadLoop(tcp, input)) { IsBackground = true, Name = "UsbHid reader" }.Start();
-                new Thread(() => DeliverLoop(input)) { IsBackground = true, Name = "UsbHid events" }.Start();
             }
+            // The reports reach DataReceived only after OnConnected.
             Raise(() => OnConnected?.Invoke());
+            new Thread(() => DeliverLoop(input)) { IsBackground = true, Name = "UsbHid events" }.Start();
             return true;
         }
 
@@ -98,7 +100,10 @@ namespace UsbHid
                 while ((report = ReadExactly(tcp.GetStream(), 65)) != null)
                     lock (input)
                     {
-                        if (input.Count == InputBufferSize) input.Dequeue();
+                        // When full, the oldest curve goes whole: reports up to the next
+                        // settings header (bytes 1 and 2 = 240, 255), so no curve is delivered torn.
+                        if (input.Count >= InputBufferSize)
+                            do input.Dequeue(); while (input.Count > 0 && !(input.Peek()[1] == 240 && input.Peek()[2] == 255));
                         input.Enqueue(report);
                         Monitor.Pulse(input);
                     }
