@@ -202,24 +202,25 @@ namespace System.Windows.Forms.DataVisualization.Charting
         }
     }
 
-    public class ChartAreaCollection : Collection<ChartArea>
+    /// <summary>A list of the chart's parts that redraws the chart when it changes.</summary>
+    public class ChartPartCollection<T> : Collection<T>
     {
         readonly Chart chart;
-        internal ChartAreaCollection(Chart chart) { this.chart = chart; }
+        internal ChartPartCollection(Chart chart) { this.chart = chart; }
 
-        protected override void InsertItem(int index, ChartArea item) { base.InsertItem(index, item); chart.RequestRedraw(); }
+        protected override void InsertItem(int index, T item) { base.InsertItem(index, item); chart.RequestRedraw(); }
         protected override void RemoveItem(int index) { base.RemoveItem(index); chart.RequestRedraw(); }
         protected override void ClearItems() { base.ClearItems(); chart.RequestRedraw(); }
     }
 
-    public class LegendCollection : Collection<Legend>
+    public class ChartAreaCollection : ChartPartCollection<ChartArea>
     {
-        readonly Chart chart;
-        internal LegendCollection(Chart chart) { this.chart = chart; }
+        internal ChartAreaCollection(Chart chart) : base(chart) { }
+    }
 
-        protected override void InsertItem(int index, Legend item) { base.InsertItem(index, item); chart.RequestRedraw(); }
-        protected override void RemoveItem(int index) { base.RemoveItem(index); chart.RequestRedraw(); }
-        protected override void ClearItems() { base.ClearItems(); chart.RequestRedraw(); }
+    public class LegendCollection : ChartPartCollection<Legend>
+    {
+        internal LegendCollection(Chart chart) : base(chart) { }
     }
 
     public class SeriesCollection : Collection<Series>
@@ -227,43 +228,10 @@ namespace System.Windows.Forms.DataVisualization.Charting
         readonly Chart chart;
         internal SeriesCollection(Chart chart) { this.chart = chart; }
 
-        /// <summary>The series with this Name; throws ArgumentException when there is none.</summary>
-        public Series this[string name]
-        {
-            get
-            {
-                foreach (Series s in this)
-                    if (s.Name == name) return s;
-                throw new ArgumentException("No series named '" + name + "' in the chart.", nameof(name));
-            }
-        }
-
         protected override void InsertItem(int index, Series item)
         {
             base.InsertItem(index, item);
             item.Owner = chart;
-            chart.RequestRedraw();
-        }
-
-        protected override void SetItem(int index, Series item)
-        {
-            this[index].Owner = null;
-            base.SetItem(index, item);
-            item.Owner = chart;
-            chart.RequestRedraw();
-        }
-
-        protected override void RemoveItem(int index)
-        {
-            this[index].Owner = null;
-            base.RemoveItem(index);
-            chart.RequestRedraw();
-        }
-
-        protected override void ClearItems()
-        {
-            foreach (Series s in this) s.Owner = null;
-            base.ClearItems();
             chart.RequestRedraw();
         }
     }
