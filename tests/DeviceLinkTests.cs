@@ -14,10 +14,10 @@ namespace PC_Scope.Tests
             Form1 form = Ui.OpenForm("127.0.0.1:" + device.Port);
             try
             {
-                Assert.True(Ui.WaitFor(() => Ui.Get<Chart>(form, "chart1").Series[0].Points.Count > 100));
-                Assert.True(Ui.WaitFor(() => Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel_Conn_Status").Text == "Device Connected"));
+                Assert.True(Ui.WaitFor(() => Ui.Get<Chart>(form, "chart1").Series[0].Points.Count > 100), "no curve drawn");
+                Assert.True(Ui.WaitFor(() => Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel_Conn_Status").Text == "Device Connected"), "not connected");
                 // The device's settings are mirrored once ComTimeout has counted down.
-                Assert.True(Ui.WaitFor(() => Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel_R").Text == "Resistor: 1 K"));
+                Assert.True(Ui.WaitFor(() => Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel_R").Text == "Resistor: 1 K"), "not mirrored");
                 Ui.Run(() =>
                 {
                     Assert.Contains("CT221L", form.Text);
@@ -27,9 +27,9 @@ namespace PC_Scope.Tests
                     Assert.True(Ui.Get<RadioButton>(form, "radioButtonV1").Checked);
                 });
                 device.Unplug();
-                Assert.True(Ui.WaitFor(() => Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel_Conn_Status").Text == "Device Disconnected"));
+                Assert.True(Ui.WaitFor(() => Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel_Conn_Status").Text == "Device Disconnected"), "not disconnected");
                 device.Plug();
-                Assert.True(Ui.WaitFor(() => Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel_Conn_Status").Text == "Device Connected"));
+                Assert.True(Ui.WaitFor(() => Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel_Conn_Status").Text == "Device Connected"), "not reconnected");
             }
             finally { Ui.Run(() => form.Close()); device.Stop(); }
         }

@@ -82,6 +82,8 @@ namespace PC_Scope.Tests
                 Form1 form = new Form1();
                 // Each form keeps its preferences in a file of its own unless the test names one.
                 Set(form, "preferencesPath", System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".cfg"));
+                // No test reaches the vendor's address: without a reader of its own, no update server answers.
+                Set(form, "updateTextReader", (Func<string, string>)(url => { throw new System.Net.WebException("no update server"); }));
                 beforeLoad?.Invoke(form);
                 form.Show();
                 return form;
