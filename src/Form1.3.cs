@@ -83,7 +83,7 @@ namespace PC_Scope
                     else
                     {
                         error_code = 41;
-                        if (chart1.Series[1].Enabled)
+                        if (chart1.Series[1].Enabled || labelRes2.Visible)
                         {
                             error_code = 42;
                             chart1.Series[1].Enabled = false;
@@ -529,6 +529,8 @@ namespace PC_Scope
                         // reached opc_meas.
                         if (PcAutoOwnsOpcReference ? pcAutoOpc.HasReference : (Osc_Vars.opc_flag >= Osc_Vars.opc_meas)) chart1.Series[1].Enabled = true; else chart1.Series[1].Enabled = false;
                     }
+                    // Dual and database mode show the second curve again after a visit to XT.
+                    else if (rb_dual.Checked || checkBoxDB.Checked) chart1.Series[1].Enabled = true;
                     chart1.Series[8].Enabled = false;
                     chart1.Series[9].Enabled = false;
                     label17.Visible = false;

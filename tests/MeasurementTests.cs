@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using System.Windows.Forms.DataVisualization.Charting;
 using Ct22xStandIn;
 using UsbHid.USB.Classes.Messaging;
 using Xunit;
@@ -131,6 +132,29 @@ namespace PC_Scope.Tests
                 Assert.Equal(scores[0], scores[1], 6);
             }
             finally { Ui.Run(() => form.Close()); }
+        }
+
+        [Fact]
+        public void DualKeepsTheProbeTwoCurveAfterXt()
+        {
+            Ct22xDevice device = Ui.StartDevice(new Ct22xOptions { Probe1 = "C:1u", Probe2 = "R:1k" });
+            Form1 form = Ui.OpenForm("127.0.0.1:" + device.Port);
+            try
+            {
+                Series probe2 = Ui.Run(() => Ui.Get<Chart>(form, "chart1").Series[1]);
+                Assert.True(Ui.WaitFor(() => Ui.Get<bool>(form, "hasDeviceHeader")));
+                Ui.Run(() => Ui.Get<RadioButton>(form, "rb_dual").Checked = true);
+                Assert.True(Ui.WaitFor(() => probe2.Points.Count > 100), "no probe-2 curve in dual");
+                Ui.Run(() => Ui.Get<RadioButton>(form, "rb_xt").Checked = true);
+                Assert.True(Ui.WaitFor(() => !probe2.Enabled && probe2.Points.Count == 0));
+                Ui.Run(() => Ui.Get<RadioButton>(form, "rb_xy").Checked = true);
+                Assert.True(Ui.WaitFor(() => probe2.Enabled && probe2.Points.Count > 100), "probe-2 curve lost after XT");
+                Ui.Run(() => Ui.Get<RadioButton>(form, "rb_xt").Checked = true);
+                Assert.True(Ui.WaitFor(() => !probe2.Enabled));
+                Ui.Run(() => Ui.Get<RadioButton>(form, "rb_single").Checked = true);
+                Assert.True(Ui.WaitFor(() => !Ui.Get<Label>(form, "labelRes2").Visible), "probe-2 labels left in single");
+            }
+            finally { Ui.Run(() => form.Close()); device.Stop(); }
         }
 
         [Fact]
