@@ -136,6 +136,7 @@ namespace PC_Scope
                 pcDownload.Tag = loaded.Item1.Pc == null ? null : loaded.Item1.Pc.DownloadUrl;
                 firmwareDownload.Tag = loaded.Item1.Firmware == null ? null : loaded.Item1.Firmware.DownloadUrl;
             }
+            catch (Exception ex) { CtUsbDiagnostics.Record("Release notes could not be loaded: " + ex.GetType().Name + " " + ex.Message); }
             finally
             {
                 // This is reset even when a read throws, so Refresh can start another load.

@@ -198,7 +198,8 @@ namespace PC_Scope
 
         public async void Software_Update_Check(object sender)
         {
-            await CheckSoftwareUpdatesAsync(true).ConfigureAwait(true);
+            try { await CheckSoftwareUpdatesAsync(true).ConfigureAwait(true); }
+            catch (Exception ex) { CtUsbDiagnostics.Record("Automatic update check failed: " + ex.GetType().Name + " " + ex.Message); }
         }
         private async void Software_Update_Check(object sender, EventArgs e)
         {
