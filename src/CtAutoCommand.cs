@@ -61,8 +61,8 @@ namespace PC_Scope
             if(current.Same(target)) { target=null; return null; }
             CtAutoCommand c=new CtAutoCommand();
             // When the target resistor is 0 and voltage is above 2, voltage is sent first, ahead
-            // of lowering the resistor.
-            if(target.Resistor==0&&current.Voltage>2)
+            // of lowering the resistor, unless it already is the target's.
+            if(target.Resistor==0&&current.Voltage>2&&current.Voltage!=target.Voltage)
             {
                 c.Parameter=0;
                 c.Ordinal=target.Voltage;

@@ -47,8 +47,8 @@ namespace PC_Scope {
             if (current.Same(target)) { target = null; return null; }
             CtAutoCommand command = new CtAutoCommand();
             // Each command sets one parameter. When heading for resistor 0 with voltage above 2,
-            // voltage is sent first.
-            if (target.Resistor == 0 && current.Voltage > 2) { command.Parameter = 0; command.Ordinal = target.Voltage; }
+            // voltage is sent first, unless it already is the target's.
+            if (target.Resistor == 0 && current.Voltage > 2 && current.Voltage != target.Voltage) { command.Parameter = 0; command.Ordinal = target.Voltage; }
             else if (current.Resistor != target.Resistor) { command.Parameter = 2; command.Ordinal = target.Resistor; }
             else if (current.Frequency != target.Frequency) { command.Parameter = 1; command.Ordinal = target.Frequency; }
             else { command.Parameter = 0; command.Ordinal = target.Voltage; }

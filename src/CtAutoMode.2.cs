@@ -130,7 +130,7 @@ namespace PC_Scope
                 Status="Checking diode";
                 // Diode checks need frequency 1 and resistor 2; voltage is raised to at least 2
                 // first if lower.
-                if(current.Resistor!=2||current.Frequency!=1)
+                if(current.Resistor!=2||current.Frequency!=1||current.Voltage<2)
                 {
                     diodeMode=1;
                     return Apply(current,Math.Max(2,current.Voltage),1,2);

@@ -87,7 +87,7 @@ namespace PC_Scope {
                 Status = "Checking diode";
                 // Diode traces are judged only with resistor 2, frequency 1 and voltage of at
                 // least 2.
-                if (current.Resistor != 2 || current.Frequency != 1) { diodeMode = 1; return Apply(current, Math.Max(2, current.Voltage), 1, 2); }
+                if (current.Resistor != 2 || current.Frequency != 1 || current.Voltage < 2) { diodeMode = 1; return Apply(current, Math.Max(2, current.Voltage), 1, 2); }
                 if (sample.Zener) {
                     bestZenerVoltage = current.Voltage;
                     if (current.Voltage > 2) {

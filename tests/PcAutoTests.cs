@@ -191,6 +191,12 @@ namespace PC_Scope.Tests
             Assert.Null(CtAutoSettings.FromDevice(0, 0, 3));
             Assert.Equal(2, CtAutoSettings.Target(4, 3, 0).Voltage);
             Assert.Equal(4, CtAutoSettings.Target(4, 3, 1).Voltage);
+            // A range read from the device may hold resistor 0 above voltage 2: with the voltage
+            // already there, the queue sets the resistor instead of resending the voltage.
+            CtAutoCommandQueue queue = new CtAutoCommandQueue();
+            queue.Begin(CtAutoSettings.FromDevice(3, 0, 2));
+            CtAutoCommand command = queue.Next(start, DateTime.UtcNow);
+            Assert.Equal(new[] { 0xFB, 2 }, new[] { command.Code, command.Value }.Select(b => (int)b));
         }
 
         [Fact]
