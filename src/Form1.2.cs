@@ -267,7 +267,7 @@ namespace PC_Scope
 
                 if (data[51] == 1)
                 {
-                    this.Close();
+                    ThreadSafe(delegate { this.Close(); });
                 }
 
 
@@ -317,7 +317,7 @@ namespace PC_Scope
                     if (System.Windows.Forms.MessageBox.Show("Device firmware version is old.\nPlease update it!", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1) == DialogResult.OK)
                     {
                         Device.Disconnect();
-                        Close();
+                        ThreadSafe(delegate { Close(); });
                     }
                 }
 
@@ -328,7 +328,7 @@ namespace PC_Scope
                     if (System.Windows.Forms.MessageBox.Show("Your device is uncalibrated or incorrectly calibrated.\nPlease calibrate it!", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1) == DialogResult.OK)
                     {
                         Device.Disconnect();
-                        Close();
+                        ThreadSafe(delegate { Close(); });
                     }
                 }
 
