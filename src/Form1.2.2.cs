@@ -823,6 +823,8 @@ namespace PC_Scope
 
             //Copy data from the panel into the bitmap item in memory
             memoryGraphics.CopyFromScreen(this.Location.X + chart1.Location.X + 4, this.Location.Y + chart1.Location.Y + 27, 0, 0, s);
+            memoryGraphics.Dispose();
+            g.Dispose();
             // The screen copy is taken before these labels are hidden, so the saved image still
             // includes them.
             label4.Visible = false;
@@ -856,6 +858,7 @@ namespace PC_Scope
                 }
                 fs.Close();
             }
+            bmp.Dispose();
         }
 
         private void capture(Control ctrl, string fileName)
@@ -875,6 +878,7 @@ namespace PC_Scope
             }
 
             b.Save(fileName, System.Drawing.Imaging.ImageFormat.Png);
+            b.Dispose();
         }
 
     }

@@ -96,10 +96,11 @@ namespace PC_Scope
                 }
                 error_code = 2;
                 calculate_RLC(0);
-                // When PC auto mode owns the comparison, channel 1 is computed here. The block
-                // below is skipped because of !PcAutoOwnsComparison, so calculate_RLC(1) runs at
-                // most once per draw.
-                if (PcAutoOwnsComparison && (pcAutoProbeMode == 1 || pcAutoOpc.HasReference)) calculate_RLC(1);
+                // When PC auto mode owns the comparison, channel 1 is computed here, and so it is
+                // for the probe-2 labels in Dual with Compare off. The block below is skipped in
+                // both cases, so calculate_RLC(1) runs at most once per draw.
+                if ((PcAutoOwnsComparison && (pcAutoProbeMode == 1 || pcAutoOpc.HasReference)) ||
+                    (!PcAutoOwnsComparison && !ComparisonEnabled && rb_dual.Checked && !checkBoxDB.Checked)) calculate_RLC(1);
                 error_code = 3;
                 label25.Text = Convert.ToString(Osc_Vars.Dual_Mode2);
                 // Comparison runs when one of three conditions holds: dual mode 2 is on, unless
@@ -770,6 +771,8 @@ namespace PC_Scope
             // The capture is taken before the save dialog opens, so the dialog is not in the
             // image. Anything covering the chart on screen is captured with it.
             memoryGraphics.CopyFromScreen(this.Location.X+chart1.Location.X+4, this.Location.Y+chart1.Location.Y+27,0, 0, sizea);
+            memoryGraphics.Dispose();
+            graphics.Dispose();
             label4.Visible = false;
             label20.Visible = false;
             label21.Visible = false;
@@ -800,6 +803,7 @@ namespace PC_Scope
                 }
                 fs.Close();
             }
+            bmp.Dispose();
         }
         
         /// <summary>

@@ -143,8 +143,10 @@ namespace PC_Scope.Tests
             {
                 Series probe2 = Ui.Run(() => Ui.Get<Chart>(form, "chart1").Series[1]);
                 Assert.True(Ui.WaitFor(() => Ui.Get<bool>(form, "hasDeviceHeader")));
-                Ui.Run(() => Ui.Get<RadioButton>(form, "rb_dual").Checked = true);
+                Ui.Run(() => { Ui.Get<CheckBox>(form, "checkBoxCompare").Checked = false; Ui.Get<RadioButton>(form, "rb_dual").Checked = true; });
                 Assert.True(Ui.WaitFor(() => probe2.Points.Count > 100), "no probe-2 curve in dual");
+                string kOhm = string.Format("R2= {0:N2}k\u03a9", 1.0);
+                Assert.True(Ui.WaitFor(() => Ui.Get<Label>(form, "labelRes2").Text == kOhm), "probe-2 values not read with Compare off");
                 Ui.Run(() => Ui.Get<RadioButton>(form, "rb_xt").Checked = true);
                 Assert.True(Ui.WaitFor(() => !probe2.Enabled && probe2.Points.Count == 0));
                 Ui.Run(() => Ui.Get<RadioButton>(form, "rb_xy").Checked = true);
