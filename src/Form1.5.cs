@@ -499,7 +499,10 @@ namespace PC_Scope
                 ofset += 35;
             }
             gfx.Dispose();
-            pdf.Save(reportPath);
+            // A report that cannot be written now, such as one open in a viewer that locks it,
+            // keeps its entries for the next verdict's save, and the verdict still counts once.
+            try { pdf.Save(reportPath); }
+            catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException) { CtUsbDiagnostics.Record("Database test report not saved: " + ex.Message); }
         }
     }
 }

@@ -60,8 +60,13 @@ namespace PC_Scope.Tests
                     Assert.False(board.Visible);
                 });
 
+                Assert.Equal(1, PdfReader.Open(path, PdfDocumentOpenMode.Import).PageCount);
+                // The report is open in a viewer that locks it: the verdict still comes once.
+                FileStream viewer = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None);
                 device.SetProbe(1, "R:2.2k");
                 Assert.True(Ui.WaitFor(() => board.tested_markers.Count == 2, 15000));
+                System.Threading.Thread.Sleep(1500);
+                viewer.Dispose();
                 Ui.Run(() =>
                 {
                     Assert.True(board.Visible);
@@ -69,7 +74,6 @@ namespace PC_Scope.Tests
                     Assert.Equal(new[] { "Test 2", "Failed" }, new[] { entries[1][0], entries[1][1] });
                     Assert.Equal(new[] { 2, 1, 1 }, new[] { vars.database_test_count, vars.database_passed_count, vars.database_failed_count });
                 });
-                Assert.Equal(1, PdfReader.Open(path, PdfDocumentOpenMode.Import).PageCount);
                 File.Delete(path);
             }
             finally { Close(form, device); }
