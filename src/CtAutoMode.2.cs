@@ -179,7 +179,12 @@ namespace PC_Scope
             if(sample.Inductive)
             {
                 shortMode=diodeMode=0;
-                open=false;inductive=true;return Lock(current,2,3,0,"Inductor locked");
+                open=false;inductive=true;
+                // Locks on the resistor nearest the coil's impedance, so a large coil does not read
+                // as open through 48.1 Ohm.
+                int coil=0;
+                for(int i=1;i<3;i++) if(Math.Abs(sample.Resistance-CtAutoSettings.Resistors[i])<Math.Abs(sample.Resistance-CtAutoSettings.Resistors[coil])) coil=i;
+                return Lock(current,2,3,coil,"Inductor locked");
             }
             // Resistive evidence overrides the capacitor/short search except at frequency 3, where
             // that search has finished stepping up.

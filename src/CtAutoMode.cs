@@ -118,7 +118,12 @@ namespace PC_Scope {
                 return Lock(current, 4, CtAutoSettings.StartRange.Frequency, 2, "Open circuit");
             }
             if (sample.Inductive) {
-                shortMode = diodeMode = 0; open = false; inductive = true; return Lock(current, 2, 3, 0, "Inductor locked");
+                shortMode = diodeMode = 0; open = false; inductive = true;
+                // Locks on the resistor nearest the coil's impedance, so a large coil does not read
+                // as open through 48.1 Ohm.
+                int coil = 0;
+                for (int i = 1; i < 3; i++) if (Math.Abs(sample.Resistance - CtAutoSettings.Resistors[i]) < Math.Abs(sample.Resistance - CtAutoSettings.Resistors[coil])) coil = i;
+                return Lock(current, 2, 3, coil, "Inductor locked");
             }
             // During the short search a resistive trace is accepted only once frequency 3 is
             // reached.

@@ -44,6 +44,10 @@ namespace PC_Scope.Tests
                 Assert.Equal(1, device.ResistorId);
                 Assert.Equal(1, device.FrequencyId);
                 Assert.Equal(Color.DarkGreen, Ui.Run(() => Ui.Get<Label>(form, "labelPcAuto").ForeColor));
+                // A coil that reads as open through 48 Ohm at 2 kHz keeps its lock.
+                device.SetProbe(1, "L:1");
+                Assert.True(Ui.WaitFor(() => Status(form) == "Inductor locked" && device.FrequencyId == 3 && device.VoltageId == 1, 20000));
+                Assert.False(Ui.WaitFor(() => Status(form) != "Inductor locked", 4000), "inductor lock lost");
                 // Losing the device ends Auto.
                 device.Unplug();
                 Assert.True(Ui.WaitFor(() => !Ui.Get<CheckBox>(form, "checkBoxPcAuto").Checked));
