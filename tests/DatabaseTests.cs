@@ -62,11 +62,12 @@ namespace PC_Scope.Tests
 
                 Assert.Equal(1, PdfReader.Open(path, PdfDocumentOpenMode.Import).PageCount);
                 // The report is open in a viewer that locks it: the verdict still comes once.
-                FileStream viewer = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None);
-                device.SetProbe(1, "R:2.2k");
-                Assert.True(Ui.WaitFor(() => board.tested_markers.Count == 2, 15000));
-                System.Threading.Thread.Sleep(1500);
-                viewer.Dispose();
+                using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    device.SetProbe(1, "R:2.2k");
+                    Assert.True(Ui.WaitFor(() => board.tested_markers.Count == 2, 15000));
+                    System.Threading.Thread.Sleep(1500);
+                }
                 Ui.Run(() =>
                 {
                     Assert.True(board.Visible);
