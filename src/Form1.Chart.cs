@@ -1,13 +1,8 @@
 using System;
-using System.IO;
-using LibUsbDotNet;
 using LibUsbDotNet.DeviceNotify;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Windows.Forms.DataVisualization.Charting;
 using System.Media;
-using System.Net.Sockets;
-using Newtonsoft.Json;
 
 namespace PC_Scope
 {

@@ -7,9 +7,6 @@ using UsbHid.USB.Classes.Messaging;
 
 namespace PC_Scope
 {
-    /// <summary>
-    /// Form1 class.
-    /// </summary>
     public partial class Form1 : Form
     {
         public UsbHidDevice Device;

@@ -1,20 +1,12 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Diagnostics;
-using LibUsbDotNet;
 using LibUsbDotNet.DeviceNotify;
-using LibUsbDotNet.DeviceNotify.Info;
 using System.IO;
 using PdfSharp.Drawing;
-using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Pdf;
-using PdfSharp.Drawing.Layout;
-using System.Threading;
-using System.Numerics;
-
 
 namespace PC_Scope
 {
@@ -38,10 +30,6 @@ namespace PC_Scope
         private DateTime pcAutoLastFrameAt = DateTime.MinValue;
         private string pcAutoStoppedReason = "Off";
 
-        #region Utility Settings Code
-
-        #endregion
-        
         //define here the IDeviceNotifier interface.
         IDeviceNotifier UsbDeviceNotifier = DeviceNotifier.OpenDeviceNotifier();
 
@@ -52,11 +40,11 @@ namespace PC_Scope
         Form2 frm = new Form2();
         PdfDocument pdf = new PdfDocument();
         PdfPage pdfPage = new PdfPage();
-        XFont font_baslik = new XFont("Calibri", 20, XFontStyle.Bold);
-        XFont font = new XFont("Calibri", 12, XFontStyle.Bold);
-        XFont font2 = new XFont("Calibri", 10, XFontStyle.Regular);
-        XFont font3 = new XFont("Calibri", 12, XFontStyle.Regular);
-        XFont font4 = new XFont("Verdana", 8, XFontStyle.Regular);
+        XFont font_baslik = new XFont("Calibri", 20, XFontStyleEx.Bold);
+        XFont font = new XFont("Calibri", 12, XFontStyleEx.Bold);
+        XFont font2 = new XFont("Calibri", 10, XFontStyleEx.Regular);
+        XFont font3 = new XFont("Calibri", 12, XFontStyleEx.Regular);
+        XFont font4 = new XFont("Verdana", 8, XFontStyleEx.Regular);
         int ofset = 50;
         ListViewItem copy_item = new ListViewItem();
         bool drag_flag = false;

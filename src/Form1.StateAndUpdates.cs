@@ -1,4 +1,3 @@
-// C# code
 using System;
 using System.Diagnostics;
 using System.Drawing;
@@ -380,7 +379,7 @@ namespace PC_Scope
                         Convert.ToString(key.GetValue("CurrentBuildNumber")) + "." + Convert.ToString(key.GetValue("UBR"));
             }
             catch { }
-            Record("START V1.22 Release notes refresh fix r6 2026-12-07; " + windows + "; CLR " + Environment.Version);
+            Record("START V1.22; " + windows + "; CLR " + Environment.Version);
         }
     }
 }

@@ -1,40 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
-
-
 using System.Windows.Forms;
 using System.Drawing;
-using System.IO.Ports;
-
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-
-
-using System.Numerics;
-using System.Windows.Forms.DataVisualization.Charting;
-using PdfSharp;
-using PdfSharp.Pdf;
-using PdfSharp.Drawing;
-
-using System.Diagnostics.Eventing.Reader;
-using System.Media;
-using System.Windows;
-using System.Drawing.Printing;
-
-
-
-
-
-
-
-
-
-
-
-
-
-
 
 namespace PC_Scope
 {
