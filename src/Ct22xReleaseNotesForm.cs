@@ -61,7 +61,7 @@ namespace PC_Scope
             Button history = new Button { Text = "Open Full History", AutoSize = true };
             refreshReleaseNotes = new Button { Name = "refreshReleaseNotes", Text = "Refresh", AutoSize = true };
             refreshReleaseNotes.Click += async (sender, e) => await LoadReleaseHistoryAsync();
-            history.Click += delegate { OpenLink(tabs.SelectedIndex == 0 ? "https://www.vendor.example/download/manuals/History_software_pc_ct22x.txt" : Ct22xUpdates.FirmwareHistoryUrl(product)); };
+            history.Click += delegate { OpenLink(tabs.SelectedIndex == 0 ? Ct22xUpdates.VendorSite + "download/manuals/History_software_pc_ct22x.txt" : Ct22xUpdates.FirmwareHistoryUrl(product)); };
             // On the firmware tab, Open Full History is enabled only when the product has a
             // firmware history URL. On the PC tab it is always enabled.
             tabs.SelectedIndexChanged += delegate { history.Enabled = tabs.SelectedIndex == 0 || Ct22xUpdates.FirmwareHistoryUrl(product) != null; };
@@ -106,7 +106,7 @@ namespace PC_Scope
                     Ct22xUpdateSnapshot feeds = Ct22xUpdates.Fetch(product, read);
                     return new Tuple<Ct22xUpdateSnapshot, Ct22xReleaseHistory, string>(
                         feeds,
-                        Ct22xUpdates.ReadReleaseHistory("https://www.vendor.example/download/manuals/History_software_pc_ct22x.txt", "PC_CT22X_V", pcInstalled, feeds.Pc, read),
+                        Ct22xUpdates.ReadReleaseHistory(Ct22xUpdates.VendorSite + "download/manuals/History_software_pc_ct22x.txt", "PC_CT22X_V", pcInstalled, feeds.Pc, read),
                         Ct22xUpdates.ReadHistory(Ct22xUpdates.FirmwareHistoryUrl(product), Ct22xUpdates.Model(product) + "_V", firmwareInstalled, feeds.Firmware, read));
                 });
                 // The form may be closed while the fetch runs. Its controls are then disposed and

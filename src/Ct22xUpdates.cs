@@ -15,7 +15,7 @@ namespace PC_Scope
     /// </summary>
     internal static class Ct22xUpdates
     {
-        private const string VendorSite = "https://www.vendor.example/";
+        internal const string VendorSite = "https://www.vendor.example/";
 
         /// <summary>
         /// Downloads a text file. When the UpdateServer setting is present, an address on the

@@ -110,12 +110,12 @@ namespace PC_Scope {
                 inductive = open = false;
                 diodeMode = 0; shortMode = 0;
                 Status = "Checking open circuit";
-                if (!current.Same(CtAutoSettings.StartRange)) { openConfirm = 0; return Apply(current, 4, CtAutoSettings.StartRange.Frequency, 2); }
+                if (!current.Same(CtAutoSettings.StartRange)) { openConfirm = 0; return Apply(current, CtAutoSettings.StartRange.Voltage, CtAutoSettings.StartRange.Frequency, CtAutoSettings.StartRange.Resistor); }
                 // An open circuit needs 3 open samples in a row at the start range. Any non-open
                 // sample clears the count at the top of Evaluate.
                 if (++openConfirm < 3) return null;
                 open = true; openConfirm = 0;
-                return Lock(current, 4, CtAutoSettings.StartRange.Frequency, 2, "Open circuit");
+                return Lock(current, CtAutoSettings.StartRange.Voltage, CtAutoSettings.StartRange.Frequency, CtAutoSettings.StartRange.Resistor, "Open circuit");
             }
             if (sample.Inductive) {
                 shortMode = diodeMode = 0; open = false; inductive = true;

@@ -286,7 +286,7 @@ namespace PC_Scope
         /// </summary>
         private void NotifyExistingUpdateCheck(string serial, string model, string pc, string firmware, bool automatic)
         {
-            string url = "https://www.vendor.example/update/report?serial=" + Uri.EscapeDataString(serial.Replace("SN:", "").Trim()) +
+            string url = Ct22xUpdates.VendorSite + "update/report?serial=" + Uri.EscapeDataString(serial.Replace("SN:", "").Trim()) +
                 "&model=" + Uri.EscapeDataString(model.TrimStart(' ', '-')) + "&pc=" + Ct22xUpdates.Format(Ct22xUpdates.ParseVersion(pc)) +
                 "&firmware=" + Ct22xUpdates.Format(Ct22xUpdates.ParseVersion(firmware)) + "&automatic=" + (automatic ? "true" : "false");
             try { updateTextReader(url); }
@@ -333,7 +333,7 @@ namespace PC_Scope
 
         private void btn_dw_pc_Click(object sender, EventArgs e) { OpenUpdateLink(btn_dw_pc.Tag as string); }
         private void btn_dw_fr_Click(object sender, EventArgs e) { OpenUpdateLink(btn_dw_fr.Tag as string); }
-        private void btn_visit_Click(object sender, EventArgs e) { OpenUpdateLink("https://www.vendor.example/"); }
+        private void btn_visit_Click(object sender, EventArgs e) { OpenUpdateLink(Ct22xUpdates.VendorSite); }
 
         private void OpenUpdateLink(string url)
         {

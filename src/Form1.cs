@@ -359,7 +359,7 @@ namespace PC_Scope
         private CtFrameSettings CurrentFrameSettings()
         {
             // A nonzero Dual_Mode2 takes precedence over Dual_Mode.
-            byte gain = Osc_Vars.Dual_Mode2 != (byte)0 ?
+            byte gain = Osc_Vars.Dual_Mode2 != 0 ?
                 Osc_Vars.Dual_Mode2 : Osc_Vars.Dual_Mode;
             return new CtFrameSettings(Osc_Vars.CH1VoltDiv, Osc_Vars.TimeDiv,
                 Osc_Vars.SelRes, gain, Osc_Vars.Scan, Osc_Vars.ScanF,
@@ -472,14 +472,14 @@ namespace PC_Scope
             if (!hasLiveFrame || (MeasurementNow - pcAutoLastFrameAt).TotalSeconds > 3.0)
                 return "Waiting for live data";
             // Scanning changes the range on its own.
-            if (Osc_Vars.Scan != (byte)0 || Osc_Vars.ScanF != (byte)0 ||
+            if (Osc_Vars.Scan != 0 || Osc_Vars.ScanF != 0 ||
                 checkBoxScan.Checked || cbScanF.Checked) return "Turn Scan off";
             // The device's probe mode no longer matches the one Auto set.
             if (pcAutoMode.Enabled && !pcAutoModePending && ActualProbeMode != PcAutoPhysicalMode)
                 return "Probe mode changed";
             // A state-only frame has no 512x2 sample array. Never apply or
             // judge it as a curve.
-            if (Osc_Vars.packet != (byte)32) return "Waiting for a full curve";
+            if (Osc_Vars.packet != 32) return "Waiting for a full curve";
             return null;
         }
 
@@ -694,7 +694,7 @@ namespace PC_Scope
         // Dual_Mode2 takes precedence.
         private byte ActualProbeMode
         {
-            get { return Osc_Vars.Dual_Mode2 != (byte)0 ? Osc_Vars.Dual_Mode2 : Osc_Vars.Dual_Mode; }
+            get { return Osc_Vars.Dual_Mode2 != 0 ? Osc_Vars.Dual_Mode2 : Osc_Vars.Dual_Mode; }
         }
 
         // Auto runs OPC itself on single-probe frames, so only Dual puts the device in another mode.
