@@ -246,12 +246,12 @@ namespace PC_Scope {
         internal static bool Score(CtAutoTrace a, CtAutoTrace b, out double score) {
             score = 0;
             if (a == null || b == null || !a.Settings.Same(b.Settings) || !a.Unclipped || !b.Unclipped) return false;
-            double vs, ir, vr, ir2; bool va, ca;
+            double vs, cs, vr, cr; bool va, ca;
             // Two shorts carry almost no voltage, so only current is compared.
             Axis(a.Voltage,b.Voltage,a.Kind==CtEvidenceKind.Short&&b.Kind==CtEvidenceKind.Short,out vs,out vr,out va);
-            Axis(a.Current,b.Current,false,out ir,out ir2,out ca);
+            Axis(a.Current,b.Current,false,out cs,out cr,out ca);
             // 0 means identical traces. The score grows with difference, up to 600.
-            score = Math.Max(0, (4 - vs - ir - vr - ir2) * 100);
+            score = Math.Max(0, (4 - vs - cs - vr - cr) * 100);
             return (va || ca) && CtAutoTrace.Finite(score);
         }
     }

@@ -757,15 +757,15 @@ namespace PC_Scope
         {
             Bitmap bmp;
             Graphics graphics = chart1.CreateGraphics();
-            Size sizea = chart1.Size;
-            sizea.Height = sizea.Height + 8;
-            sizea.Width = sizea.Width + 8;
-            bmp = new Bitmap(sizea.Width, sizea.Height, graphics);
+            Size size = chart1.Size;
+            size.Height = size.Height + 8;
+            size.Width = size.Width + 8;
+            bmp = new Bitmap(size.Width, size.Height, graphics);
 
             Graphics memoryGraphics = Graphics.FromImage(bmp);
             // The capture is taken before the save dialog opens, so the dialog is not in the
             // image. Anything covering the chart on screen is captured with it.
-            memoryGraphics.CopyFromScreen(this.Location.X+chart1.Location.X+4, this.Location.Y+chart1.Location.Y+27,0, 0, sizea);
+            memoryGraphics.CopyFromScreen(this.Location.X+chart1.Location.X+4, this.Location.Y+chart1.Location.Y+27,0, 0, size);
             memoryGraphics.Dispose();
             graphics.Dispose();
             label4.Visible = false;

@@ -202,7 +202,7 @@ namespace PC_Scope
 
         private void DeviceDataReceived(byte[] data)
         {
-            short val2;
+            short sample;
             uint dcount;
             MethodInvoker method = null;
             // Only 65-byte reports are accepted, and byte 0 is never read. Reports that arrive
@@ -350,27 +350,27 @@ namespace PC_Scope
                     // is still counted but its samples are not stored.
                     if (Osc_Vars.Dual_Channel == 0)
                     {
-                        val2 = data[dcount + 1];
-                        val2 *= 256;
-                        val2 += data[dcount];
-                        Osc_Vars.CH2_Val[dcount / 4 + Osc_Vars.Raw_Data_Index * 16] = val2;
+                        sample = data[dcount + 1];
+                        sample *= 256;
+                        sample += data[dcount];
+                        Osc_Vars.CH2_Val[dcount / 4 + Osc_Vars.Raw_Data_Index * 16] = sample;
 
-                        val2 = data[dcount + 3];
-                        val2 *= 256;
-                        val2 += data[dcount + 2];
-                        Osc_Vars.CH1_Val[dcount / 4 + Osc_Vars.Raw_Data_Index * 16] = val2;
+                        sample = data[dcount + 3];
+                        sample *= 256;
+                        sample += data[dcount + 2];
+                        Osc_Vars.CH1_Val[dcount / 4 + Osc_Vars.Raw_Data_Index * 16] = sample;
                     }
                     else if (!checkBoxDB.Checked && !PcAutoOwnsOpcReference)
                     {
-                        val2 = data[dcount + 1];
-                        val2 *= 256;
-                        val2 += data[dcount];
-                        Osc_Vars.CH22_Val[dcount / 4 + Osc_Vars.Raw_Data_Index * 16] = val2;
+                        sample = data[dcount + 1];
+                        sample *= 256;
+                        sample += data[dcount];
+                        Osc_Vars.CH22_Val[dcount / 4 + Osc_Vars.Raw_Data_Index * 16] = sample;
 
-                        val2 = data[dcount + 3];
-                        val2 *= 256;
-                        val2 += data[dcount + 2];
-                        Osc_Vars.CH21_Val[dcount / 4 + Osc_Vars.Raw_Data_Index * 16] = val2;
+                        sample = data[dcount + 3];
+                        sample *= 256;
+                        sample += data[dcount + 2];
+                        Osc_Vars.CH21_Val[dcount / 4 + Osc_Vars.Raw_Data_Index * 16] = sample;
                     }
 
                 }
